@@ -64,7 +64,7 @@ internal sealed class BridgeWorker : BackgroundService
         _licenseMonitor = new LicenseMonitor(statePath);
         // The licence handler dereferences _primary, which is only safe because _primary is
         // assigned above before Start.
-        _licenseMonitor.AddStatusChanged(OnLicenseStatusChanged);
+        _licenseMonitor.StatusChanged += OnLicenseStatusChanged;
         _licenseMonitor.Start();
         _primary.AddDrained(OnDrained);
         try

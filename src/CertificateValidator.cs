@@ -85,6 +85,16 @@ internal sealed class CertificateValidator
     }
 
     /// <summary>
+    /// The server certificate check of every TLS device: accepts everything when validation is
+    /// disabled, else checks against the pinned CA certificates when configured, or the OS trust
+    /// store by default.
+    /// </summary>
+    public static bool Validate(bool disableValidation, CertificateValidator? pinned, X509Certificate? certificate, X509Chain? chain, SslPolicyErrors sslPolicyErrors)
+        => disableValidation || (pinned is null
+            ? ValidatePolicyErrors(certificate, chain, sslPolicyErrors)
+            : pinned.ValidateChain(certificate, chain, sslPolicyErrors));
+
+    /// <summary>
     /// Default OS-trust-store validation (no pinned CA): allows the connection
     /// when the platform reported no policy errors. Logs the reason when it rejects.
     /// </summary>

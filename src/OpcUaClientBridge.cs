@@ -228,7 +228,7 @@ internal class OpcUaClientBridge : MessageBridge
         return cfg;
     }
 
-    private void OnCertificateValidation(CertificateValidator sender, CertificateValidationEventArgs e)
+    private void OnCertificateValidation(Opc.Ua.CertificateValidator sender, CertificateValidationEventArgs e)
     {
         // Only the untrusted-certificate error is auto-accepted. Every other validation error
         // stays rejected even with auto-accept on.

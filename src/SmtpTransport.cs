@@ -108,7 +108,7 @@ internal class SmtpTransport : MessageBridge
     public override async Task StartAsync(CancellationToken ct = default)
     {
         await ConnectAsync(ct);
-        IsRunning = true;
+        IsRunning(true);
     }
 
     /// <summary>
@@ -119,7 +119,7 @@ internal class SmtpTransport : MessageBridge
     {
         // Setting _stopping first lets a running reconnect loop leave at its next check instead of
         // reconnecting after the stop.
-        _stopping = true; IsRunning = false;
+        _stopping = true; IsRunning(false);
         if (_client.IsConnected)
         {
             await _client.DisconnectAsync(quit: true);
@@ -153,7 +153,7 @@ internal class SmtpTransport : MessageBridge
         {
             // IsRunning must be false before the loop starts, or the loop's while condition ends
             // it at once.
-            IsRunning = false;
+            IsRunning(false);
             // Fire-and-forget: the caller gets the original error while reconnection carries on in
             // the background.
             _ = TestConnectionAsync(); // start the reconnect loop
@@ -204,7 +204,7 @@ internal class SmtpTransport : MessageBridge
         {
             var delay = TestBackoffInitial;
 
-            while (!_stopping && !IsRunning)
+            while (!_stopping && !IsRunning())
             {
                 // The delay comes before the first attempt too, so even the first reconnect waits
                 // 1s.
@@ -218,7 +218,7 @@ internal class SmtpTransport : MessageBridge
                         await _client.DisconnectAsync(quit: false);
 
                     await ConnectAsync(CancellationToken.None);
-                    IsRunning = true;
+                    IsRunning(true);
                     Log2.LogInformation("[write] email: connection OK");
                 }
                 catch (Exception ex)
