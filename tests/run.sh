@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # The test command: installs what is missing with apt-get, starts each server the tests need on
-# 127.0.0.1 (mosquitto, InfluxDB, PostgreSQL with TLS), runs dotnet test, and stops what it started.
+# 127.0.0.1 (mosquitto, InfluxDB, aiosmtpd, PostgreSQL with TLS), runs dotnet test, and stops what it started.
 set -euo pipefail
 cd "$(dirname "$0")/.."
 
@@ -37,7 +37,7 @@ wait_port() { # host port name
 
 # MQTT broker
 export BRIDGE_TEST_MQTT_PORT=${BRIDGE_TEST_MQTT_PORT:-18830}
-printf 'listener %s 127.0.0.1\nallow_anonymous true\n' "$BRIDGE_TEST_MQTT_PORT" > "$work/mosquitto.conf"
+printf 'listener %s 127.0.0.1\nallow_anonymous true\nmax_queued_messages 0\n' "$BRIDGE_TEST_MQTT_PORT" > "$work/mosquitto.conf"
 /usr/sbin/mosquitto -c "$work/mosquitto.conf" > "$work/mosquitto.log" 2>&1 &
 pids+=($!)
 
@@ -56,6 +56,23 @@ bind-address = "127.0.0.1:$((BRIDGE_TEST_INFLUX_PORT + 2))"
   log-enabled = false
 EOF
 influxd -config "$work/influxdb.conf" > "$work/influxdb.log" 2>&1 &
+pids+=($!)
+
+# SMTP: aiosmtpd plain and with STARTTLS on a certificate of a CA made here; mail lands in maildirs
+export BRIDGE_TEST_SMTP_PORT=${BRIDGE_TEST_SMTP_PORT:-18025}
+export BRIDGE_TEST_SMTPS_PORT=${BRIDGE_TEST_SMTPS_PORT:-18026}
+export BRIDGE_TEST_SMTP_CA=$work/smtp-ca.crt BRIDGE_TEST_MAILDIR=$work/mail
+openssl req -x509 -newkey rsa:2048 -nodes -days 7 -subj /CN=BridgeTestCA \
+  -keyout "$work/smtp-ca.key" -out "$BRIDGE_TEST_SMTP_CA" 2>/dev/null
+openssl req -newkey rsa:2048 -nodes -subj /CN=localhost -keyout "$work/smtp.key" -out "$work/smtp.csr" 2>/dev/null
+printf 'subjectAltName=DNS:localhost,IP:127.0.0.1\n' > "$work/smtp.ext"
+openssl x509 -req -in "$work/smtp.csr" -CA "$BRIDGE_TEST_SMTP_CA" -CAkey "$work/smtp-ca.key" -CAcreateserial \
+  -days 7 -extfile "$work/smtp.ext" -out "$work/smtp.crt" 2>/dev/null
+/usr/bin/python3 -m aiosmtpd -n -l "127.0.0.1:$BRIDGE_TEST_SMTP_PORT" \
+  -c aiosmtpd.handlers.Mailbox "$BRIDGE_TEST_MAILDIR" > "$work/smtp.log" 2>&1 &
+pids+=($!)
+/usr/bin/python3 -m aiosmtpd -n -l "127.0.0.1:$BRIDGE_TEST_SMTPS_PORT" --tlscert "$work/smtp.crt" --tlskey "$work/smtp.key" \
+  -c aiosmtpd.handlers.Mailbox "$BRIDGE_TEST_MAILDIR" > "$work/smtps.log" 2>&1 &
 pids+=($!)
 
 # PostgreSQL: the packaged cluster, on 127.0.0.1 with TLS on a certificate made here
@@ -86,5 +103,7 @@ EOF
 
 wait_port 127.0.0.1 "$BRIDGE_TEST_MQTT_PORT" mosquitto
 wait_port 127.0.0.1 "$BRIDGE_TEST_INFLUX_PORT" InfluxDB
+wait_port 127.0.0.1 "$BRIDGE_TEST_SMTP_PORT" aiosmtpd
+wait_port 127.0.0.1 "$BRIDGE_TEST_SMTPS_PORT" aiosmtpd
 
 dotnet test tests/Bridge.Tests "$@"

@@ -4,12 +4,7 @@ namespace App.Tests;
 
 public class ConfigTests
 {
-    private static TomlConfig Load(string toml)
-    {
-        var path = Path.Combine(TestSupport.TempDir(), "c.toml");
-        File.WriteAllText(path, toml);
-        return new TomlConfig(path);
-    }
+    private static TomlConfig Load(string toml) => TestSupport.LoadConfig(toml);
 
     [Theory]
     [InlineData("[write]\ntype = \"file\"", "[config] the [read] table is missing")]

@@ -48,6 +48,13 @@ internal static class TestSupport
         return dir;
     }
 
+    public static TomlConfig LoadConfig(string toml)
+    {
+        var path = Path.Combine(TempDir(), "c.toml");
+        File.WriteAllText(path, toml);
+        return new TomlConfig(path);
+    }
+
     public static async Task WaitUntil(Func<bool> condition, int timeoutMs = 15000)
     {
         var end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
