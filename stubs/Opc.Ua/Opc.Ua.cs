@@ -1,6 +1,9 @@
 // Stand-in for the OPC Foundation OPC UA stack (namespace Opc.Ua), which no registry here serves.
 // It holds only the members that the Bridge program calls.
+using System.Collections.Concurrent;
 using System.Globalization;
+using System.Net.Sockets;
+using System.Text.Json.Nodes;
 using System.Security.Cryptography.X509Certificates;
 using Microsoft.Extensions.Logging;
 
@@ -58,7 +61,7 @@ public readonly struct StatusCode : IEquatable<StatusCode>
 
     public override int GetHashCode() => Code.GetHashCode();
 
-    public override string ToString() => StatusCodes.GetName(Code) + " (0x" + Code.ToString("X8", CultureInfo.InvariantCulture) + ")";
+    public override string ToString() => StatusCodes.GetName(Code);
 }
 
 /// <summary>The status codes that the stand-in uses, with the specification's numbers.</summary>
@@ -67,15 +70,29 @@ public static class StatusCodes
     public const uint Good = 0x00000000;
     public const uint Uncertain = 0x40000000;
     public const uint Bad = 0x80000000;
+    public const uint BadTimeout = 0x800A0000;
+    public const uint BadSecurityChecksFailed = 0x80130000;
     public const uint BadCertificateUntrusted = 0x801A0000;
+    public const uint BadUserAccessDenied = 0x801F0000;
+    public const uint BadIdentityTokenRejected = 0x80210000;
+    public const uint BadSessionIdInvalid = 0x80250000;
+    public const uint BadNodeIdUnknown = 0x80340000;
+    public const uint BadAttributeIdInvalid = 0x80350000;
+    public const uint BadSecurityPolicyRejected = 0x80550000;
+    public const uint BadTypeMismatch = 0x80740000;
+    public const uint BadConnectionClosed = 0x80AE0000;
 
-    public static string GetName(uint code) => code switch
-    {
-        Good => nameof(Good),
-        Uncertain => nameof(Uncertain),
-        BadCertificateUntrusted => nameof(BadCertificateUntrusted),
-        _ => StatusCode.IsBad(code) ? nameof(Bad) : StatusCode.IsUncertain(code) ? nameof(Uncertain) : nameof(Good)
-    };
+    public static string GetName(uint code)
+        => typeof(StatusCodes).GetFields().FirstOrDefault(f => (uint)f.GetValue(null)! == code)?.Name
+           ?? "0x" + code.ToString("X8", CultureInfo.InvariantCulture);
+}
+
+/// <summary>A service call that the server or the stand-in answered with a Bad status code.</summary>
+public sealed class ServiceResultException : Exception
+{
+    public ServiceResultException(uint code, string message) : base(message + " (" + StatusCodes.GetName(code) + ")") => StatusCode = code;
+
+    public StatusCode StatusCode { get; }
 }
 
 public class ServiceResult
@@ -98,13 +115,19 @@ public sealed class NodeId : IEquatable<NodeId>
 
     public static NodeId Parse(string text)
     {
-        var parts = text.Trim().Split(';', 2);
-        var identifier = parts.Length == 2 && parts[0].StartsWith("ns=", StringComparison.Ordinal)
-                         && ushort.TryParse(parts[0][3..], out _) ? parts[1] : parts[0];
-        if (!(identifier.StartsWith("s=", StringComparison.Ordinal) && identifier.Length > 2)
-            && !(identifier.StartsWith("i=", StringComparison.Ordinal) && uint.TryParse(identifier[2..], out _)))
+        var value = text.Trim();
+        ushort ns = 0;
+        if (value.StartsWith("ns=", StringComparison.Ordinal))
+        {
+            var semicolon = value.IndexOf(';');
+            if (semicolon < 0 || !ushort.TryParse(value[3..semicolon], NumberStyles.None, CultureInfo.InvariantCulture, out ns))
+                throw new FormatException("Invalid node id '" + text + "'");
+            value = value[(semicolon + 1)..];
+        }
+        if (!(value.StartsWith("s=", StringComparison.Ordinal) && value.Length > 2)
+            && !(value.StartsWith("i=", StringComparison.Ordinal) && uint.TryParse(value[2..], NumberStyles.None, CultureInfo.InvariantCulture, out _)))
             throw new FormatException("Invalid node id '" + text + "'");
-        return new NodeId(parts.Length == 2 && identifier == parts[1] ? parts[0] + ";" + identifier : identifier);
+        return new NodeId(ns == 0 ? value : "ns=" + ns + ";" + value);
     }
 
     public bool Equals(NodeId? other) => other is not null && other._text == _text;
@@ -213,9 +236,31 @@ public sealed class UserIdentity
     public byte[]? Password { get; }
 }
 
+/// <summary>
+/// What ApplicationConfigurationBuilder makes: the PKI root, the application certificate and the
+/// certificate validator.
+/// </summary>
 public sealed class ApplicationConfiguration
 {
-    public CertificateValidator CertificateValidator { get; } = new();
+    public ApplicationConfiguration(string pkiRoot, string subjectName, bool autoAccept)
+    {
+        PkiRoot = pkiRoot;
+        SubjectName = subjectName;
+        CertificateValidator = new CertificateValidator(pkiRoot, autoAccept);
+    }
+
+    public string PkiRoot { get; }
+
+    public string SubjectName { get; }
+
+    public CertificateValidator CertificateValidator { get; }
+
+    /// <summary>The application certificate with its private key, once it exists under own/.</summary>
+    internal X509Certificate2? LoadApplicationCertificate()
+    {
+        var file = Path.Combine(PkiRoot, "own", "private", "bridge.pfx");
+        return File.Exists(file) ? X509CertificateLoader.LoadPkcs12FromFile(file, null) : null;
+    }
 }
 
 public delegate void CertificateValidationEventHandler(CertificateValidator sender, CertificateValidationEventArgs e);
@@ -235,9 +280,50 @@ public sealed class CertificateValidationEventArgs : EventArgs
     public bool Accept { get; set; }
 }
 
+/// <summary>
+/// Trusts a server certificate that lies in &lt;pki&gt;/trusted/certs; else raises
+/// CertificateValidation with BadCertificateUntrusted, and when no handler accepts it, saves it in
+/// &lt;pki&gt;/rejected/certs and fails.
+/// </summary>
 public sealed class CertificateValidator
 {
+    private readonly string _pkiRoot;
+    private readonly bool _autoAccept;
+
+    internal CertificateValidator(string pkiRoot, bool autoAccept)
+    {
+        _pkiRoot = pkiRoot;
+        _autoAccept = autoAccept;
+    }
+
     public event CertificateValidationEventHandler? CertificateValidation;
+
+    internal void Validate(X509Certificate2 certificate)
+    {
+        var trusted = Path.Combine(_pkiRoot, "trusted", "certs");
+        if (_autoAccept || (Directory.Exists(trusted) && Directory.GetFiles(trusted).Any(f => Thumbprint(f) == certificate.Thumbprint)))
+            return;
+        var args = new CertificateValidationEventArgs(new ServiceResult(StatusCodes.BadCertificateUntrusted), certificate);
+        CertificateValidation?.Invoke(this, args);
+        if (args.Accept)
+            return;
+        var rejected = Path.Combine(_pkiRoot, "rejected", "certs");
+        Directory.CreateDirectory(rejected);
+        File.WriteAllBytes(Path.Combine(rejected, certificate.GetNameInfo(X509NameType.SimpleName, false) + " [" + certificate.Thumbprint + "].der"), certificate.RawData);
+        throw new ServiceResultException(StatusCodes.BadCertificateUntrusted, "The server certificate " + certificate.Subject + " is not trusted");
+    }
+
+    private static string? Thumbprint(string file)
+    {
+        try
+        {
+            return X509CertificateLoader.LoadCertificateFromFile(file).Thumbprint;
+        }
+        catch (Exception)
+        {
+            return null;
+        }
+    }
 }
 
 public sealed class KeepAliveEventArgs : EventArgs
@@ -282,14 +368,121 @@ public sealed class MonitoredItemNotification
     public DataValue Value { get; set; } = new();
 }
 
+/// <summary>Asks a server for its endpoints.</summary>
 public sealed class DiscoveryClient : IDisposable
 {
-    public static Task<DiscoveryClient> CreateAsync(ApplicationConfiguration configuration, Uri url,
+    private readonly UaConnection _connection;
+    private readonly Uri _url;
+
+    private DiscoveryClient(UaConnection connection, Uri url) => (_connection, _url) = (connection, url);
+
+    public static async Task<DiscoveryClient> CreateAsync(ApplicationConfiguration configuration, Uri url,
         EndpointConfiguration endpointConfiguration, DiagnosticsMasks masks, CancellationToken ct)
-        => throw new NotSupportedException("OPC UA is not available yet in this stand-in");
+        => new(await UaConnection.OpenAsync(url, ct), url);
 
-    public Task<EndpointDescriptionCollection> GetEndpointsAsync(object? profileUris, CancellationToken ct)
-        => throw new NotSupportedException("OPC UA is not available yet in this stand-in");
+    public async Task<EndpointDescriptionCollection> GetEndpointsAsync(object? profileUris, CancellationToken ct)
+    {
+        var answer = await _connection.RequestAsync(new JsonObject { ["op"] = "endpoints" }, ct);
+        var endpoints = new EndpointDescriptionCollection();
+        foreach (var endpoint in answer["endpoints"]!.AsArray())
+            endpoints.Add(new EndpointDescription
+            {
+                EndpointUrl = _url.ToString(),
+                SecurityMode = Enum.Parse<MessageSecurityMode>((string)endpoint!["mode"]!),
+                SecurityPolicyUri = (string)endpoint["policy"]!,
+                ServerCertificate = endpoint["certificate"] is { } c ? Convert.FromBase64String((string)c!) : null
+            });
+        return endpoints;
+    }
 
-    public void Dispose() { }
+    public void Dispose() => _connection.Dispose();
+}
+
+/// <summary>
+/// The stand-in's wire: one JSON object a line over TCP. A request carries an id that its answer
+/// repeats; a line without an id is a data change pushed by the server.
+/// </summary>
+internal sealed class UaConnection : IDisposable
+{
+    private readonly TcpClient _tcp;
+    private readonly StreamWriter _writer;
+    private readonly ConcurrentDictionary<int, TaskCompletionSource<JsonObject>> _pending = new();
+    private int _nextId;
+    private volatile bool _closed;
+
+    private UaConnection(TcpClient tcp)
+    {
+        _tcp = tcp;
+        _writer = new StreamWriter(tcp.GetStream()) { AutoFlush = true, NewLine = "\n" };
+        _ = ReadLoopAsync(new StreamReader(tcp.GetStream()));
+    }
+
+    public event Action<JsonObject>? DataChange;
+
+    public static async Task<UaConnection> OpenAsync(Uri url, CancellationToken ct)
+    {
+        var tcp = new TcpClient();
+        try
+        {
+            await tcp.ConnectAsync(url.Host, url.Port > 0 ? url.Port : 4840, ct);
+        }
+        catch (SocketException ex)
+        {
+            tcp.Dispose();
+            throw new ServiceResultException(StatusCodes.BadConnectionClosed, "Cannot connect to " + url + ": " + ex.Message);
+        }
+        return new UaConnection(tcp);
+    }
+
+    /// <summary>Sends a request and returns its answer; a Bad status in the answer throws.</summary>
+    public async Task<JsonObject> RequestAsync(JsonObject request, CancellationToken ct, int timeoutMs = 10000)
+    {
+        if (_closed)
+            throw new ServiceResultException(StatusCodes.BadConnectionClosed, "The connection is closed");
+        var id = Interlocked.Increment(ref _nextId);
+        request["id"] = id;
+        var answer = new TaskCompletionSource<JsonObject>(TaskCreationOptions.RunContinuationsAsynchronously);
+        _pending[id] = answer;
+        try
+        {
+            lock (_writer)
+                _writer.WriteLine(request.ToJsonString());
+            var result = await answer.Task.WaitAsync(TimeSpan.FromMilliseconds(timeoutMs), ct);
+            var status = (uint?)result["status"] ?? StatusCodes.Good;
+            return StatusCode.IsBad(status) ? throw new ServiceResultException(status, (string?)result["error"] ?? (string)request["op"]!) : result;
+        }
+        catch (Exception ex) when (ex is IOException or ObjectDisposedException or TimeoutException)
+        {
+            throw new ServiceResultException(ex is TimeoutException ? StatusCodes.BadTimeout : StatusCodes.BadConnectionClosed, ex.Message);
+        }
+        finally
+        {
+            _pending.TryRemove(id, out _);
+        }
+    }
+
+    private async Task ReadLoopAsync(StreamReader reader)
+    {
+        try
+        {
+            while (await reader.ReadLineAsync() is { } line)
+            {
+                var message = JsonNode.Parse(line)!.AsObject();
+                if (message["id"] is { } id && _pending.TryGetValue((int)id, out var answer))
+                    answer.TrySetResult(message);
+                else if (message["id"] is null)
+                    DataChange?.Invoke(message);
+            }
+        }
+        catch (Exception)
+        {
+            // A broken connection ends the loop like a closed one.
+        }
+        _closed = true;
+        foreach (var answer in _pending.Values)
+            answer.TrySetException(new IOException("The server closed the connection"));
+        Dispose();
+    }
+
+    public void Dispose() => _tcp.Dispose();
 }
