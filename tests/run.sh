@@ -1,6 +1,5 @@
 #!/usr/bin/env bash
-# The test command: installs what is missing with apt-get, starts each server the tests need on
-# 127.0.0.1 (mosquitto, InfluxDB, aiosmtpd, PostgreSQL with TLS), runs dotnet test, and stops what it started.
+# Installs what is missing, starts each server the tests need on 127.0.0.1, runs dotnet test, stops them.
 set -euo pipefail
 cd "$(dirname "$0")/.."
 
@@ -21,7 +20,7 @@ pg_started=
 cleanup() {
   for pid in "${pids[@]}"; do kill "$pid" 2>/dev/null || true; done
   if [ -n "$pg_started" ]; then pg_ctlcluster "$pgver" main stop || true; fi
-  rm -f "$pgconf/conf.d/bridge-tests.conf"
+  rm -f "${pgconf:-/nonexistent}/conf.d/bridge-tests.conf"
   rm -rf "$work"
 }
 trap cleanup EXIT
@@ -58,8 +57,7 @@ EOF
 influxd -config "$work/influxdb.conf" > "$work/influxdb.log" 2>&1 &
 pids+=($!)
 
-# SMTP: aiosmtpd plain and with STARTTLS on a certificate of a CA made here; mail lands in maildirs
-export BRIDGE_TEST_SMTP_PORT=${BRIDGE_TEST_SMTP_PORT:-18025}
+# SMTP: aiosmtpd with STARTTLS on a certificate of a CA made here; mail lands in a maildir
 export BRIDGE_TEST_SMTPS_PORT=${BRIDGE_TEST_SMTPS_PORT:-18026}
 export BRIDGE_TEST_SMTP_CA=$work/smtp-ca.crt BRIDGE_TEST_MAILDIR=$work/mail
 openssl req -x509 -newkey rsa:2048 -nodes -days 7 -subj /CN=BridgeTestCA \
@@ -68,9 +66,6 @@ openssl req -newkey rsa:2048 -nodes -subj /CN=localhost -keyout "$work/smtp.key"
 printf 'subjectAltName=DNS:localhost,IP:127.0.0.1\n' > "$work/smtp.ext"
 openssl x509 -req -in "$work/smtp.csr" -CA "$BRIDGE_TEST_SMTP_CA" -CAkey "$work/smtp-ca.key" -CAcreateserial \
   -days 7 -extfile "$work/smtp.ext" -out "$work/smtp.crt" 2>/dev/null
-/usr/bin/python3 -m aiosmtpd -n -l "127.0.0.1:$BRIDGE_TEST_SMTP_PORT" \
-  -c aiosmtpd.handlers.Mailbox "$BRIDGE_TEST_MAILDIR" > "$work/smtp.log" 2>&1 &
-pids+=($!)
 /usr/bin/python3 -m aiosmtpd -n -l "127.0.0.1:$BRIDGE_TEST_SMTPS_PORT" --tlscert "$work/smtp.crt" --tlskey "$work/smtp.key" \
   -c aiosmtpd.handlers.Mailbox "$BRIDGE_TEST_MAILDIR" > "$work/smtps.log" 2>&1 &
 pids+=($!)
@@ -103,7 +98,6 @@ EOF
 
 wait_port 127.0.0.1 "$BRIDGE_TEST_MQTT_PORT" mosquitto
 wait_port 127.0.0.1 "$BRIDGE_TEST_INFLUX_PORT" InfluxDB
-wait_port 127.0.0.1 "$BRIDGE_TEST_SMTP_PORT" aiosmtpd
 wait_port 127.0.0.1 "$BRIDGE_TEST_SMTPS_PORT" aiosmtpd
 
 dotnet test tests/Bridge.Tests "$@"

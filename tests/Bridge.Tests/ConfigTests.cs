@@ -4,20 +4,18 @@ namespace App.Tests;
 
 public class ConfigTests
 {
-    private static TomlConfig Load(string toml) => TestSupport.LoadConfig(toml);
-
     [Theory]
     [InlineData("[write]\ntype = \"file\"", "[config] the [read] table is missing")]
     [InlineData("[read]\nhost = \"x\"\n[write]\ntype = \"file\"", "[config] [read] has no 'type'")]
     [InlineData("[read]\ntype = \"mqtt\"", "[config] the [write] table is missing")]
     [InlineData("[read]\ntype = \"mqtt\"\n[write]\npath = \"x\"", "[config] [write] has no 'type'")]
     public void MissingTablesAndTypesAreConfigErrors(string toml, string message)
-        => Assert.Equal(message, Assert.Throws<FormatException>(() => Load(toml)).Message);
+        => Assert.Equal(message, Assert.Throws<FormatException>(() => TestSupport.LoadConfig(toml)).Message);
 
     [Fact]
     public void ListsAreStringArraysOrEmpty()
     {
-        var config = Load("[read]\ntype = \"mqtt\"\ntopics = [\"a\", \"b/#\"]\nbad = \"x\"\nmixed = [\"a\", 1]\n[write]\ntype = \"file\"");
+        var config = TestSupport.LoadConfig("[read]\ntype = \"mqtt\"\ntopics = [\"a\", \"b/#\"]\nbad = \"x\"\nmixed = [\"a\", 1]\n[write]\ntype = \"file\"");
         Assert.Equal(["a", "b/#"], config.GetPrimaryList(" Topics "));
         Assert.Empty(config.GetSecondaryList("topics"));
         Assert.Equal("[read] 'bad' must be a list of strings", Assert.Throws<FormatException>(() => config.GetPrimaryList("bad")).Message);
@@ -29,16 +27,16 @@ public class ConfigTests
     {
         Environment.SetEnvironmentVariable("BRIDGE_TEST_SECRET", "s3cret");
         const string read = "[read]\ntype = \"mqtt\"\nhost = \"127.0.0.1\"\n";
-        var both = Load(read + "[write]\ntype = \"mqtt\"\nhost = \"h\"\npassword = \"p\"\npassword-env = \"BRIDGE_TEST_SECRET\"");
+        var both = TestSupport.LoadConfig(read + "[write]\ntype = \"mqtt\"\nhost = \"h\"\npassword = \"p\"\npassword-env = \"BRIDGE_TEST_SECRET\"");
         Assert.Equal("[config] a secret is set both inline and through its -env variable: password.",
             Assert.Throws<FormatException>(() => DeviceFactory.CreateSecondaryDevice(both)).Message);
 
-        var unset = Load(read + "[write]\ntype = \"mqtt\"\nhost = \"h\"\npassword-env = \"BRIDGE_TEST_UNSET\"");
+        var unset = TestSupport.LoadConfig(read + "[write]\ntype = \"mqtt\"\nhost = \"h\"\npassword-env = \"BRIDGE_TEST_UNSET\"");
         Assert.Equal("[config] environment variable not set: 'BRIDGE_TEST_UNSET'",
             Assert.Throws<FormatException>(() => DeviceFactory.CreateSecondaryDevice(unset)).Message);
 
         TestSupport.ClearLogs();
-        Assert.IsType<MQTTReference>(DeviceFactory.CreateSecondaryDevice(Load(read + "[write]\ntype = \"mqtt\"\nhost = \"h\"\npassword = \"p\"")));
+        Assert.IsType<MQTTReference>(DeviceFactory.CreateSecondaryDevice(TestSupport.LoadConfig(read + "[write]\ntype = \"mqtt\"\nhost = \"h\"\npassword = \"p\"")));
         Assert.True(TestSupport.Logged("[config] 'password' is set inline"));
     }
 

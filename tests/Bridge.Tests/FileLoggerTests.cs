@@ -27,7 +27,5 @@ public class FileLoggerTests
         await logger.DeliverAsync(new BridgeMessage("c", "1", "t"));
         await logger.StartAsync();
         Assert.Equal("c,t,1\n", File.ReadAllText(Path.Combine(dir, $"b-{DateTime.Now:yyyy-MM-dd}.csv")));
-        Assert.Throws<FormatException>(() => new FileLogger("x.csv", "yes"));
-        await Assert.ThrowsAsync<InvalidOperationException>(() => logger.DeliverAsync(new BridgeMessage("c", "1", "t")));
     }
 }

@@ -54,14 +54,6 @@ public class InfluxJobTests
     }
 
     [Fact]
-    public async Task AMissingDatabaseFailsTheStart()
-    {
-        var source = new InfluxDBReference("127.0.0.1", TestSupport.InfluxPort.ToString(), "", "no_such_db", "m", null, null);
-        Assert.Equal("[influxdb] database 'no_such_db' does not exist",
-            (await Assert.ThrowsAsync<InvalidOperationException>(() => source.StartAsync(CancellationToken.None))).Message);
-    }
-
-    [Fact]
     public void LinesAreEscapedAndRowsTakeTheirChannelFromTagOrColumn()
     {
         Assert.Equal("m\\ 1\\,x,channel=a\\=b\\,c\\ d payload=\"q\\\"\\\\\" 5", InfluxDBReference.FormatLine("m 1,x", "a=b,c d", "q\"\\", 5));

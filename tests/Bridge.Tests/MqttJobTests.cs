@@ -16,15 +16,15 @@ public class MqttJobTests
         var worker = await TestSupport.StartWorkerAsync(Source(prefix, "changes-only = \"on\"")
             + $"[write]\ntype = \"file\"\npath = \"{dir}/out.csv\"\nwrite-header = \"true\"\n");
         using var client = await TestSupport.ConnectMqttAsync();
-        foreach (var (topic, payload) in new[] { ("sensors/t1", "21.5"), ("sensors/t1", "21.5"), ("sensors/t2", "on, off"), ("other/x", "no") })
+        foreach (var (topic, payload) in new[] { ("sensors/t1", "21.5"), ("sensors/t1", "21.5"), ("sensors/t2", "21.5"), ("sensors/t2", "on, off"), ("other/x", "no") })
             await client.PublishAsync(prefix + topic, payload);
-        await TestSupport.WaitUntil(() => File.ReadAllLines($"{dir}/out.csv").Length >= 3);
+        await TestSupport.WaitUntil(() => File.ReadAllLines($"{dir}/out.csv").Length >= 4);
         await worker.StopAsync(CancellationToken.None);
         var lines = File.ReadAllLines($"{dir}/out.csv");
         Assert.Equal("Channel,Timestamp,Payload", lines[0]);
-        Assert.Equal(["sensors/t1", "sensors/t2"], lines.Skip(1).Select(l => l.Split(',')[0]));
-        Assert.EndsWith(",21.5", lines[1]);
-        Assert.EndsWith(",\"on, off\"", lines[2]);
+        Assert.Equal(["sensors/t1", "sensors/t2", "sensors/t2"], lines.Skip(1).Select(l => l.Split(',')[0]));
+        Assert.EndsWith(",21.5", lines[2]);
+        Assert.EndsWith(",\"on, off\"", lines[3]);
     }
 
     [Fact]

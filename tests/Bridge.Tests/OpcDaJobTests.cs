@@ -25,32 +25,21 @@ internal sealed class FakeOpcDaServer : IFileEnumerator, IItemCollection, IItemE
 
     public void FetchDetails(int count, ItemDetails[] items, out RecordInfo[] records, out int[] errors)
     {
-        records = new RecordInfo[count];
-        errors = new int[count];
-        for (var i = 0; i < count; i++)
-        {
-            errors[i] = Values.ContainsKey(items[i].Path) ? 0 : -1073479679;
-            _handles.Add(items[i].Path);
-            records[i].Id = _handles.Count;
-        }
+        _handles.Add(items[0].Path);
+        (records, errors) = ([new RecordInfo { Id = _handles.Count }], [Values.ContainsKey(items[0].Path) ? 0 : -1073479679]);
     }
 
     public void FetchIds(int count, int[] ids, out int[] errors)
     {
         Calls.Add("FetchIds " + string.Join(",", ids));
-        errors = new int[count];
+        errors = [];
     }
 
     public void Enumerate(ItemKind kind, int count, int[] ids, out ItemSummary[] items, out int[] errors)
     {
-        items = new ItemSummary[count];
-        errors = new int[count];
-        for (var i = 0; i < count; i++)
-        {
-            var (quality, value) = Values[_handles[ids[i] - 1]];
-            (items[i].Mode, items[i].Payload) = (quality, value);
-            errors[i] = value is null ? 1 : 0;
-        }
+        var values = ids.Select(id => Values[_handles[id - 1]]).ToArray();
+        items = values.Select(v => new ItemSummary { Mode = v.Quality, Payload = v.Value }).ToArray();
+        errors = values.Select(v => v.Value is null ? 1 : 0).ToArray();
     }
 
     public void Bind(string name, ref Guid iid, out object result) => throw new NotSupportedException();

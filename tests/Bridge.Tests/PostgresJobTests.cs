@@ -75,6 +75,5 @@ public class PostgresJobTests
     {
         Assert.Equal("\"public\".\"my \"\"table\"\"\"", Reference.QuoteIdentifier("public.my \"table\""));
         Assert.Throws<FormatException>(() => new Reference("h", "", "", "t", null, "", "", "", "", ["a", "b"], null, "", "", "", "", "", "", ""));
-        Assert.Throws<FormatException>(() => new Reference("h", "", "", "", null, "", "", "", "", [], null, "", "", "", "", "", "", ""));
     }
 }

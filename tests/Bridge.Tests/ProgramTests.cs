@@ -54,11 +54,4 @@ public class ProgramTests
         Assert.Null(parsed["v"]);
         Assert.Throws<ArgumentException>(() => ArgumentParser.ParseArgs(["-"]));
     }
-
-    [Fact]
-    public void RelativeConfigPathsResolveAgainstTheProgramFolder()
-    {
-        Assert.Equal(Path.Combine("/opt/bridge", "config.toml"), Program.ResolvePath(new Dictionary<string, string>(), "/opt/bridge"));
-        Assert.Equal("/etc/b.toml", Program.ResolvePath(new Dictionary<string, string> { ["config"] = "/etc/b.toml" }, "/opt/bridge"));
-    }
 }

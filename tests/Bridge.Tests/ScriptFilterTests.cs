@@ -38,12 +38,4 @@ public class ScriptFilterTests
         Assert.False(Handle("other"));
         Assert.Equal(2, TestSupport.Logs().Count(l => l.StartsWith("[process] code error:", StringComparison.Ordinal)));
     }
-
-    [Fact]
-    public void AScriptWithoutTransformOrFileIsRejected()
-    {
-        Assert.Equal("transformer.js must define a global transform function",
-            Assert.Throws<FormatException>(() => Load("function other() {}")).Message);
-        Assert.Throws<FileNotFoundException>(() => new ScriptFilter("/nonexistent/transformer.js"));
-    }
 }

@@ -8,10 +8,7 @@ using Serilog.Events;
 
 namespace App.Tests;
 
-/// <summary>
-/// Shared test plumbing: captured log lines, the servers that tests/run.sh starts, temporary
-/// files, and a BridgeWorker started from a config text.
-/// </summary>
+/// <summary>Captured log lines, the servers of tests/run.sh, temporary files, a started BridgeWorker.</summary>
 internal static class TestSupport
 {
     private static readonly List<string> Lines = new();
@@ -20,7 +17,7 @@ internal static class TestSupport
     public static int InfluxPort => Port("BRIDGE_TEST_INFLUX_PORT", 18086);
     public static int PgPort => Port("BRIDGE_TEST_PG_PORT", 5432);
 
-    private static int Port(string variable, int fallback)
+    public static int Port(string variable, int fallback)
         => int.TryParse(Environment.GetEnvironmentVariable(variable), out var port) ? port : fallback;
 
     [ModuleInitializer]
@@ -106,19 +103,11 @@ internal sealed class RecordingBridge : MessageBridge
 
     public List<BridgeMessage> Delivered { get; } = new();
 
-    public List<string> Subscribed { get; } = new();
-
     public Func<BridgeMessage, Task>? OnDeliver { get; set; }
 
     public override Task StartAsync(CancellationToken ct = default) => Task.CompletedTask;
 
     public override Task StartAsync() => Task.CompletedTask;
-
-    public override Task SubscribeAsync(string channel)
-    {
-        Subscribed.Add(channel);
-        return Task.CompletedTask;
-    }
 
     public override async Task DeliverAsync(BridgeMessage message)
     {
