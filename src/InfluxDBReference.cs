@@ -17,8 +17,7 @@ internal class InfluxDBReference : MessageBridge
     private readonly string? _measurement;
     private readonly string? _query;
     private readonly HashSet<string> _channels = new(StringComparer.Ordinal);
-    private readonly CancellationTokenSource _stop = new();
-    private Task? _polling;
+    private readonly PollLoop _poll = new();
 
     public InfluxDBReference(string host, string? port, string? retentionPolicy, string? database,
         string? measurement, string? query, IReadOnlyList<string>? channels)
@@ -61,19 +60,15 @@ internal class InfluxDBReference : MessageBridge
     public override async Task StartAsync()
     {
         IsRunning(false);
-        _stop.Cancel();
-        if (_polling is not null)
-            await _polling;
+        await _poll.StopAsync();
         Log2.LogInformation("[influxdb] stopped");
     }
 
     public override Task SubscribeAsync(string channel)
     {
         lock (_channels)
-        {
             _channels.Add(channel);
-            _polling ??= PollAsync(_stop.Token);
-        }
+        _poll.Start(() => Interval, PollAsync, "[influxdb] query failed: ");
         return Task.CompletedTask;
     }
 
@@ -111,29 +106,14 @@ internal class InfluxDBReference : MessageBridge
 
     private async Task PollAsync(CancellationToken ct)
     {
-        while (!ct.IsCancellationRequested)
+        using var result = await QueryAsync(_query!, true, ct);
+        foreach (var (channel, payload) in ReadRows(result))
         {
-            try
-            {
-                await Task.Delay(Interval, ct);
-                using var result = await QueryAsync(_query!, true, ct);
-                foreach (var (channel, payload) in ReadRows(result))
-                {
-                    bool listed;
-                    lock (_channels)
-                        listed = channel is not null && _channels.Contains(channel);
-                    if (listed)
-                        Publish(channel!, payload);
-                }
-            }
-            catch (OperationCanceledException) when (ct.IsCancellationRequested)
-            {
-                return;
-            }
-            catch (Exception ex)
-            {
-                Log2.LogError("[influxdb] query failed: " + ex.Message);
-            }
+            bool listed;
+            lock (_channels)
+                listed = channel is not null && _channels.Contains(channel);
+            if (listed)
+                Publish(channel!, payload);
         }
     }
 

@@ -1,5 +1,3 @@
-using System.Net.Security;
-using System.Security.Cryptography.X509Certificates;
 using MQTTnet;
 using MQTTnet.Protocol;
 using Strings;
@@ -73,7 +71,7 @@ internal class MQTTReference : MessageBridge
         if (useSsl)
             builder = builder.WithTlsOptions(tls => tls
                 .UseTls()
-                .WithCertificateValidationHandler(e => ValidateServerCertificate(e.Certificate, e.Chain, e.SslPolicyErrors)));
+                .WithCertificateValidationHandler(e => CertificateValidator.Validate(_disableCertificateValidation, _caValidator, e.Certificate, e.Chain, e.SslPolicyErrors)));
         _options = builder.Build();
 
         _client.ApplicationMessageReceivedAsync += OnMessageReceivedAsync;
@@ -188,9 +186,6 @@ internal class MQTTReference : MessageBridge
             _reconnectLock.Release();
         }
     }
-
-    private bool ValidateServerCertificate(X509Certificate? certificate, X509Chain? chain, SslPolicyErrors sslPolicyErrors)
-        => CertificateValidator.Validate(_disableCertificateValidation, _caValidator, certificate, chain, sslPolicyErrors);
 
     private static bool ParseBool(string? value, bool defaultValue, string key)
     {

@@ -20,11 +20,10 @@ internal class PersistentGreaterAlert : MessageBridge
     private readonly int _updateRate;
     private readonly string _quality;
     private readonly List<(int Handle, string Item)> _items = new();
-    private readonly CancellationTokenSource _stop = new();
+    private readonly PollLoop _poll = new();
     private IFileEnumerator? _server;
     private object? _group;
     private int _groupHandle;
-    private Task? _polling;
 
     public PersistentGreaterAlert(string progId, string? host, string? updateRate, string? quality, IReadOnlyList<string> items)
         : base(items)
@@ -57,7 +56,8 @@ internal class PersistentGreaterAlert : MessageBridge
         _server = (IFileEnumerator)CreateServer(_progId, _host);
         var iid = typeof(IItemCollection).GUID;
         _server.Open(StringTable.GetText318(), true, _updateRate, 1, 0, 0, 0, out _groupHandle, out var revisedRate, ref iid, out _group);
-        _polling = PollAsync(revisedRate > 0 ? revisedRate : _updateRate, _stop.Token);
+        var rate = revisedRate > 0 ? revisedRate : _updateRate;
+        _poll.Start(() => rate, PollAsync, "[opcda] read failed: ");
         IsRunning(true);
         Log2.LogInformation($"[opcda] connected, update rate {revisedRate} ms");
         return Task.CompletedTask;
@@ -66,9 +66,7 @@ internal class PersistentGreaterAlert : MessageBridge
     public override async Task StartAsync()
     {
         IsRunning(false);
-        _stop.Cancel();
-        if (_polling is not null)
-            await _polling;
+        await _poll.StopAsync();
         if (_group is IItemCollection itemManagement)
         {
             int[] handles;
@@ -101,36 +99,22 @@ internal class PersistentGreaterAlert : MessageBridge
     /// <summary>OPC DA is read only; DeviceFactory makes it a source alone.</summary>
     public override Task DeliverAsync(BridgeMessage message) => throw new NotSupportedException("[opcda] is a source only");
 
-    private async Task PollAsync(int rate, CancellationToken ct)
+    private Task PollAsync(CancellationToken ct)
     {
-        while (!ct.IsCancellationRequested)
+        (int Handle, string Item)[] items;
+        lock (_items)
+            items = _items.ToArray();
+        if (items.Length == 0)
+            return Task.CompletedTask;
+        ((IItemEnumerator)_group!).Enumerate(ItemKind.Folder, items.Length, items.Select(i => i.Handle).ToArray(), out var states, out var errors);
+        for (var i = 0; i < items.Length; i++)
         {
-            try
-            {
-                await Task.Delay(rate, ct);
-                (int Handle, string Item)[] items;
-                lock (_items)
-                    items = _items.ToArray();
-                if (items.Length == 0)
-                    continue;
-                ((IItemEnumerator)_group!).Enumerate(ItemKind.Folder, items.Length, items.Select(i => i.Handle).ToArray(), out var states, out var errors);
-                for (var i = 0; i < items.Length; i++)
-                {
-                    if (errors[i] != 0)
-                        Log2.LogError($"[opcda] item {items[i].Item}: {ErrorText(errors[i])}");
-                    else if (QualityAccepted(states[i].Mode))
-                        Publish(items[i].Item, Convert.ToString(states[i].Payload, CultureInfo.InvariantCulture) ?? string.Empty);
-                }
-            }
-            catch (OperationCanceledException) when (ct.IsCancellationRequested)
-            {
-                return;
-            }
-            catch (Exception ex)
-            {
-                Log2.LogError("[opcda] read failed: " + ex.Message);
-            }
+            if (errors[i] != 0)
+                Log2.LogError($"[opcda] item {items[i].Item}: {ErrorText(errors[i])}");
+            else if (QualityAccepted(states[i].Mode))
+                Publish(items[i].Item, Convert.ToString(states[i].Payload, CultureInfo.InvariantCulture) ?? string.Empty);
         }
+        return Task.CompletedTask;
     }
 
     private bool QualityAccepted(short quality)

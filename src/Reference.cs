@@ -1,5 +1,3 @@
-using System.Net.Security;
-using System.Security.Cryptography.X509Certificates;
 using Npgsql;
 using NpgsqlTypes;
 
@@ -22,8 +20,7 @@ internal class Reference : MessageBridge
     private readonly bool _disableCertificateValidation;
     private readonly CertificateValidator? _caValidator;
     private readonly NpgsqlDataSource _dataSource;
-    private readonly CancellationTokenSource _stop = new();
-    private Task? _polling;
+    private readonly PollLoop _poll = new();
 
     public Reference(string host, string? port, string? ssl, string? table, string? query, string? database,
         string? username, string? password, string? connectionString, IReadOnlyList<string> columns,
@@ -96,7 +93,8 @@ internal class Reference : MessageBridge
 
         var dataSourceBuilder = new NpgsqlDataSourceBuilder(builder.ConnectionString);
         if (useSsl)
-            dataSourceBuilder.UseSslClientAuthenticationOptionsCallback(options => options.RemoteCertificateValidationCallback = ValidateServerCertificate);
+            dataSourceBuilder.UseSslClientAuthenticationOptionsCallback(options => options.RemoteCertificateValidationCallback
+                = (_, certificate, chain, errors) => CertificateValidator.Validate(_disableCertificateValidation, _caValidator, certificate, chain, errors));
         _dataSource = dataSourceBuilder.Build();
         Log2.LogInformation($"[postgresql] server {builder.Host}:{builder.Port}, database {builder.Database}");
     }
@@ -120,9 +118,7 @@ internal class Reference : MessageBridge
     public override async Task StartAsync()
     {
         IsRunning(false);
-        _stop.Cancel();
-        if (_polling is not null)
-            await _polling;
+        await _poll.StopAsync();
         await _dataSource.DisposeAsync();
         Log2.LogInformation("[postgresql] stopped");
     }
@@ -130,10 +126,8 @@ internal class Reference : MessageBridge
     public override Task SubscribeAsync(string channel)
     {
         lock (_channels)
-        {
             _channels.Add(channel);
-            _polling ??= PollAsync(_stop.Token);
-        }
+        _poll.Start(() => Interval, PollAsync, "[postgresql] query failed: ");
         return Task.CompletedTask;
     }
 
@@ -149,30 +143,15 @@ internal class Reference : MessageBridge
 
     private async Task PollAsync(CancellationToken ct)
     {
-        while (!ct.IsCancellationRequested)
+        await using var command = _dataSource.CreateCommand(_query);
+        await using var reader = await command.ExecuteReaderAsync(ct);
+        var channelOrdinal = reader.GetOrdinal(_channelColumn);
+        var payloadOrdinal = reader.GetOrdinal(_payloadColumn);
+        while (await reader.ReadAsync(ct))
         {
-            try
-            {
-                await Task.Delay(Interval, ct);
-                await using var command = _dataSource.CreateCommand(_query);
-                await using var reader = await command.ExecuteReaderAsync(ct);
-                var channelOrdinal = reader.GetOrdinal(_channelColumn);
-                var payloadOrdinal = reader.GetOrdinal(_payloadColumn);
-                while (await reader.ReadAsync(ct))
-                {
-                    var channel = SelectChannel(reader.IsDBNull(channelOrdinal) ? null : Convert.ToString(reader.GetValue(channelOrdinal)));
-                    if (channel is not null)
-                        Publish(channel, reader.IsDBNull(payloadOrdinal) ? string.Empty : Convert.ToString(reader.GetValue(payloadOrdinal)) ?? string.Empty);
-                }
-            }
-            catch (OperationCanceledException) when (ct.IsCancellationRequested)
-            {
-                return;
-            }
-            catch (Exception ex)
-            {
-                Log2.LogError("[postgresql] query failed: " + ex.Message);
-            }
+            var channel = SelectChannel(reader.IsDBNull(channelOrdinal) ? null : Convert.ToString(reader.GetValue(channelOrdinal)));
+            if (channel is not null)
+                Publish(channel, reader.IsDBNull(payloadOrdinal) ? string.Empty : Convert.ToString(reader.GetValue(payloadOrdinal)) ?? string.Empty);
         }
     }
 
@@ -182,9 +161,6 @@ internal class Reference : MessageBridge
         lock (_channels)
             return channel is not null && _channels.Contains(channel) ? channel : null;
     }
-
-    private bool ValidateServerCertificate(object sender, X509Certificate? certificate, X509Chain? chain, SslPolicyErrors sslPolicyErrors)
-        => CertificateValidator.Validate(_disableCertificateValidation, _caValidator, certificate, chain, sslPolicyErrors);
 
     private static bool ParseBool(string? value, string key)
     {

@@ -270,10 +270,6 @@ internal class SmtpTransport : MessageBridge
     private bool ValidateServerCertificate(object sender, X509Certificate? certificate, X509Chain? chain, SslPolicyErrors sslPolicyErrors)
     {
         // This opt-out takes precedence over a pinned CA as well.
-        if (_disableCertificateValidation)
-            return true;
-        return _caValidator is null
-            ? CertificateValidator.ValidatePolicyErrors(certificate, chain, sslPolicyErrors)
-            : _caValidator.ValidateChain(certificate, chain, sslPolicyErrors);
+        return CertificateValidator.Validate(_disableCertificateValidation, _caValidator, certificate, chain, sslPolicyErrors);
     }
 }
