@@ -173,7 +173,7 @@ internal sealed class Session : ISession
         {
             value = (string?)change["value"];
         }
-        foreach (var item in _subscriptions.SelectMany(s => s.Items).Where(i => i.StartNodeId.ToString() == node))
+        foreach (var item in _subscriptions.SelectMany(s => s.Snapshot()).Where(i => i.StartNodeId.ToString() == node))
             item.Raise(new DataValue(new Variant(value)) { StatusCode = status });
     }
 
@@ -250,7 +250,7 @@ public class Subscription
 
     internal Session? Session { get; set; }
 
-    internal List<MonitoredItem> Items { get; } = new();
+    private readonly List<MonitoredItem> _items = new();
 
     public string DisplayName { get; set; } = string.Empty;
 
@@ -275,15 +275,23 @@ public class Subscription
     {
         foreach (var item in _pending.ToArray())
         {
-            Items.Add(item);
+            lock (_items)
+                _items.Add(item);
             _pending.Remove(item);
             item.Status.QueueSize = await Session!.MonitorAsync(item, ct);
         }
     }
 
+    /// <summary>The monitored items; data changes arrive on the connection's own thread.</summary>
+    internal MonitoredItem[] Snapshot()
+    {
+        lock (_items)
+            return _items.ToArray();
+    }
+
     internal async Task RenewAsync(CancellationToken ct)
     {
-        foreach (var item in Items)
+        foreach (var item in Snapshot())
             item.Status.QueueSize = await Session!.MonitorAsync(item, ct);
     }
 }
