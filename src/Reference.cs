@@ -156,7 +156,7 @@ internal class Reference : MessageBridge
     }
 
     /// <summary>The row's channel when it is one of the listed channels, else null.</summary>
-    internal string? SelectChannel(string? channel)
+    private string? SelectChannel(string? channel)
     {
         lock (_channels)
             return channel is not null && _channels.Contains(channel) ? channel : null;
