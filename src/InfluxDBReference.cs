@@ -6,7 +6,7 @@ namespace App;
 
 /// <summary>
 /// InfluxDB 1.x source and target over its HTTP API. As a target each message is one point
-/// <c>measurement,channel=… payload="…" ms</c>; as a source the query runs every Interval ms and
+/// <c>measurement,channel=… payload="…" ns</c>; as a source the query runs every Interval ms and
 /// each result row of a listed channel is published, payload from its last column.
 /// </summary>
 internal class InfluxDBReference : MessageBridge
@@ -74,11 +74,11 @@ internal class InfluxDBReference : MessageBridge
 
     public override async Task DeliverAsync(BridgeMessage message)
     {
-        var ms = DateTimeOffset.Parse(message.Timestamp, CultureInfo.InvariantCulture).ToUnixTimeMilliseconds();
+        var ns = (DateTimeOffset.Parse(message.Timestamp, CultureInfo.InvariantCulture) - DateTimeOffset.UnixEpoch).Ticks * 100;
         var url = "write?db=" + Uri.EscapeDataString(_database)
             + (_retentionPolicy.Length > 0 ? "&rp=" + Uri.EscapeDataString(_retentionPolicy) : string.Empty)
-            + "&precision=ms";
-        using var content = new StringContent(FormatLine(_measurement!, message.Channel, message.Payload, ms), Encoding.UTF8, "text/plain");
+            + "&precision=ns";
+        using var content = new StringContent(FormatLine(_measurement!, message.Channel, message.Payload, ns), Encoding.UTF8, "text/plain");
         using var response = await _http.PostAsync(url, content);
         if (!response.IsSuccessStatusCode)
             throw new InvalidOperationException($"[influxdb] write failed: {(int)response.StatusCode} {await response.Content.ReadAsStringAsync()}");
@@ -87,10 +87,10 @@ internal class InfluxDBReference : MessageBridge
     /// <summary>
     /// One line of the line protocol, with the measurement, the tag and the string field escaped.
     /// </summary>
-    internal static string FormatLine(string measurement, string channel, string payload, long ms)
+    internal static string FormatLine(string measurement, string channel, string payload, long ns)
         => Escape(measurement, ", ") + ",channel=" + Escape(channel, ",= ")
             + " payload=\"" + payload.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\" "
-            + ms.ToString(CultureInfo.InvariantCulture);
+            + ns.ToString(CultureInfo.InvariantCulture);
 
     private static string Escape(string value, string special)
     {

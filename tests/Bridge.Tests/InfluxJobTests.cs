@@ -19,23 +19,22 @@ public class InfluxJobTests
     public async Task EachValueIsAPointAtTheMessageTime()
     {
         await InfluxAsync("CREATE DATABASE bridge_test");
-        var measurement = "w" + Guid.NewGuid().ToString("N")[..8];
-        var target = DeviceFactory.CreateSecondaryDevice(TestSupport.LoadConfig($"[read]\ntype = \"mqtt\"\n[write]\ntype = \"influxdb\"\n{Server($"measurement = \"{measurement}\"")}"));
+        var target = DeviceFactory.CreateSecondaryDevice(TestSupport.LoadConfig($"[read]\ntype = \"mqtt\"\n[write]\ntype = \"influxdb\"\n{Server("measurement = \"w\"")}"));
         await target.StartAsync(CancellationToken.None);
-        await target.DeliverAsync(new BridgeMessage("s a,1", "say \"hi\"", "2026-01-02T03:04:05.678Z"));
+        await target.DeliverAsync(new BridgeMessage("s a,1", "say \"hi\"", "2026-01-02T03:04:05.6781Z"));
+        await target.DeliverAsync(new BridgeMessage("s a,1", "2", "2026-01-02T03:04:05.6782Z"));
         await target.StartAsync();
-        Assert.Contains("[\"2026-01-02T03:04:05.678Z\",\"s a,1\",\"say \\\"hi\\\"\"]", await InfluxAsync($"SELECT channel, payload FROM {measurement}"));
+        Assert.Contains("[\"2026-01-02T03:04:05.6781Z\",\"s a,1\",\"say \\\"hi\\\"\"],[\"2026-01-02T03:04:05.6782Z\",\"s a,1\",\"2\"]", await InfluxAsync("SELECT channel, payload FROM w"));
     }
 
     [Fact]
     public async Task ListedChannelsOfTheQueryArePublishedAndARejectedQueryIsLogged()
     {
         await InfluxAsync("CREATE DATABASE bridge_test");
-        var measurement = "r" + Guid.NewGuid().ToString("N")[..8];
         using (var http = new HttpClient())
             await http.PostAsync($"http://127.0.0.1:{TestSupport.InfluxPort}/write?db=bridge_test",
-                new StringContent($"{measurement},channel=a payload=\"1\"\n{measurement},channel=b payload=\"2\"\n{measurement},channel=c payload=\"3\""));
-        var toml = $"[read]\ntype = \"influxdb\"\n{Server($"query = \"SELECT last(payload) FROM {measurement} GROUP BY channel\"\nchannels = [\"a\", \"c\"]")}[write]\ntype = \"file\"\n";
+                new StringContent("r,channel=a payload=\"1\"\nr,channel=b payload=\"2\"\nr,channel=c payload=\"3\""));
+        var toml = $"[read]\ntype = \"influxdb\"\n{Server("query = \"SELECT last(payload) FROM r GROUP BY channel\"\nchannels = [\"a\", \"c\"]")}[write]\ntype = \"file\"\n";
         var source = DeviceFactory.CreatePrimaryDevice(TestSupport.LoadConfig(toml));
         await source.StartAsync(CancellationToken.None);
         var target = new RecordingBridge();
