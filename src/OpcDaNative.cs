@@ -45,6 +45,15 @@ int count,
 [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPArray,ArraySubType=System.Runtime.InteropServices.UnmanagedType.Struct,SizeParamIndex=0)]out RecordInfo[]records,
 [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPArray,SizeParamIndex=0)]out int[]errors);
 /// <summary>
+/// Declared for its vtable slot, between FetchDetails and FetchIds; nothing calls it.
+/// </summary>
+void ValidateDetails(
+int count,
+[System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPArray,ArraySubType=System.Runtime.InteropServices.UnmanagedType.Struct)]ItemDetails[]items,
+[System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.Bool)]bool blobUpdate,
+[System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPArray,ArraySubType=System.Runtime.InteropServices.UnmanagedType.Struct,SizeParamIndex=0)]out RecordInfo[]records,
+[System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPArray,SizeParamIndex=0)]out int[]errors);
+/// <summary>
 /// The ids array has no SizeParamIndex, so its managed length is what gets marshaled and count
 /// should match it.
 /// </summary>

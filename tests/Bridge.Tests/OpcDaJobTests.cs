@@ -29,6 +29,9 @@ internal sealed class FakeOpcDaServer : IFileEnumerator, IItemCollection, IItemE
         (records, errors) = ([new RecordInfo { Id = _handles.Count }], [Values.ContainsKey(items[0].Path) ? 0 : -1073479679]);
     }
 
+    public void ValidateDetails(int count, ItemDetails[] items, bool blobUpdate, out RecordInfo[] records, out int[] errors)
+        => throw new NotSupportedException();
+
     public void FetchIds(int count, int[] ids, out int[] errors)
     {
         Calls.Add("FetchIds " + string.Join(",", ids));
