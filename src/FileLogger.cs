@@ -45,6 +45,7 @@ internal class FileLogger : MessageBridge
     public override async Task StartAsync(CancellationToken ct = default)
     {
         ct.ThrowIfCancellationRequested();
+        stopped = false;
         await OpenWriterAsync();
         IsRunning(true);
     }
@@ -54,12 +55,21 @@ internal class FileLogger : MessageBridge
         // Setting this ends ReconnectLoopAsync at its next loop check.
         stopped = true; // stops the reconnect loop
         IsRunning(false);
-        if (writer is not null)
+        // Holding writeLock keeps the writer from being closed while a delivery or a reopen uses it.
+        await writeLock.WaitAsync();
+        try
         {
-            await writer.FlushAsync();
-            await writer.DisposeAsync();
-            writer = null;
-            Log2.LogInformation("CSV logger stopped.");
+            if (writer is not null)
+            {
+                await writer.FlushAsync();
+                await writer.DisposeAsync();
+                writer = null;
+                Log2.LogInformation("CSV logger stopped.");
+            }
+        }
+        finally
+        {
+            writeLock.Release();
         }
     }
 
@@ -124,6 +134,11 @@ internal class FileLogger : MessageBridge
                 await writeLock.WaitAsync();
                 try
                 {
+                    // A stop during the wait ends the loop here, so the file is not reopened.
+                    if (stopped)
+                    {
+                        break;
+                    }
                     try
                     {
                         await OpenWriterAsync();

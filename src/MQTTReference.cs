@@ -163,6 +163,9 @@ internal class MQTTReference : MessageBridge
             while (!_stopping && !IsRunning())
             {
                 await Task.Delay(delay);
+                // A stop during the wait ends the loop here instead of reconnecting.
+                if (_stopping)
+                    break;
                 try
                 {
                     await _client.ConnectAsync(_options, CancellationToken.None);

@@ -145,6 +145,8 @@ internal class OpcUaClientBridge : MessageBridge
     public override async Task StartAsync(CancellationToken cancel = default)
     {
         Log2.LogInformation(StringTable.GetText412() + endpointUrl + StringTable.GetText257());
+        // A start after a stop lets keep-alive failures reconnect again.
+        disposing = false;
         // The application configuration and certificates are built once and reused when StartAsync
         // runs again.
         appConfig ??= await BuildAppConfigAsync(cancel);
@@ -345,8 +347,7 @@ internal class OpcUaClientBridge : MessageBridge
             throw new InvalidOperationException(StringTable.GetText416());
 
         // The check and the insertion take separate locks, so two concurrent calls for the same
-        // channel can both pass this check. The later insertion then overwrites the earlier map
-        // entry.
+        // channel can both pass this check. The insertion then keeps only the first item.
         lock (monitoredItemsLock)
         {
             if (monitoredItems.ContainsKey(channel))
@@ -364,7 +365,10 @@ internal class OpcUaClientBridge : MessageBridge
         };
         item.Notification += OnMonitoredItemNotification;
         lock (monitoredItemsLock)
-            monitoredItems[channel] = item;
+        {
+            if (!monitoredItems.TryAdd(channel, item))
+                return;
+        }
         subscription.AddItem(item);
         await subscription.ApplyChangesAsync(CancellationToken.None);
         // The requested queue size is logged next to the one the server revised, which can differ.

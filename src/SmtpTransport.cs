@@ -107,6 +107,7 @@ internal class SmtpTransport : MessageBridge
     /// </summary>
     public override async Task StartAsync(CancellationToken ct = default)
     {
+        _stopping = false;
         await ConnectAsync(ct);
         IsRunning(true);
     }
@@ -120,10 +121,19 @@ internal class SmtpTransport : MessageBridge
         // Setting _stopping first lets a running reconnect loop leave at its next check instead of
         // reconnecting after the stop.
         _stopping = true; IsRunning(false);
-        if (_client.IsConnected)
+        // The semaphore keeps the disconnect from running during a send or a reconnect attempt.
+        await _gate.WaitAsync();
+        try
         {
-            await _client.DisconnectAsync(quit: true);
-            Log2.LogInformation("[write] email: listener stopped");
+            if (_client.IsConnected)
+            {
+                await _client.DisconnectAsync(quit: true);
+                Log2.LogInformation("[write] email: listener stopped");
+            }
+        }
+        finally
+        {
+            _gate.Release();
         }
     }
 
@@ -166,17 +176,17 @@ internal class SmtpTransport : MessageBridge
     }
 
     /// <summary>
-    /// Connects to the SMTP server (automatic TLS negotiation when SSL is
-    /// configured, plain otherwise) and authenticates when a user name is
-    /// configured.
+    /// Connects to the SMTP server (with SSL configured, implicit TLS on port
+    /// 465 and STARTTLS on any other port; plain otherwise) and authenticates
+    /// when a user name is configured.
     /// </summary>
     private async Task ConnectAsync(CancellationToken ct)
     {
         Log2.LogInformation($"[write] email: connecting to {_host} port {_port}");
-        // Auto lets MailKit pick implicit TLS or STARTTLS from the port; None never upgrades the
-        // connection.
+        // With SSL, port 465 takes implicit TLS and any other port STARTTLS, which fails when the
+        // server does not offer it; None never upgrades the connection.
         var security = _ssl
-            ? SecureSocketOptions.Auto
+            ? (_port == 465 ? SecureSocketOptions.SslOnConnect : SecureSocketOptions.StartTls)
             : SecureSocketOptions.None;
 
         await _client.ConnectAsync(_host, _port, security, ct);
@@ -212,6 +222,9 @@ internal class SmtpTransport : MessageBridge
                 await _gate.WaitAsync();
                 try
                 {
+                    // A stop during the wait ends the loop here instead of reconnecting.
+                    if (_stopping)
+                        break;
                     // A half-open connection is dropped without QUIT so ConnectAsync starts from a
                     // clean state.
                     if (_client.IsConnected)
