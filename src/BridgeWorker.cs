@@ -73,7 +73,7 @@ internal sealed class BridgeWorker : BackgroundService
             // primary connects.
             await _secondary.StartAsync(ct);
             await _primary.StartAsync(ct);
-            await _primary.ConnectAsync2(_secondary, interval, mode);
+            await _primary.ConnectAsync(_secondary, interval, mode);
         }
         catch (Exception ex)
         {
@@ -104,7 +104,7 @@ internal sealed class BridgeWorker : BackgroundService
     {
         if (_primary != null)
         {
-            await _primary.DisconnectAsync2();
+            await _primary.DisconnectAsync();
             await DeviceFactory.DisposeDeviceAsync(_primary);
         }
         if (_secondary != null)

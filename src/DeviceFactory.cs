@@ -198,7 +198,7 @@ internal static class DeviceFactory
     {
         try
         {
-            await device.StartAsync();
+            await device.StopAsync();
         }
         catch
         {

@@ -47,14 +47,14 @@ internal class FileLogger : MessageBridge
         ct.ThrowIfCancellationRequested();
         stopped = false;
         await OpenWriterAsync();
-        IsRunning(true);
+        SetRunning(true);
     }
 
-    public override async Task StartAsync()
+    public override async Task StopAsync()
     {
         // Setting this ends ReconnectLoopAsync at its next loop check.
         stopped = true; // stops the reconnect loop
-        IsRunning(false);
+        SetRunning(false);
         // Holding writeLock keeps the writer from being closed while a delivery or a reopen uses it.
         await writeLock.WaitAsync();
         try
@@ -101,7 +101,7 @@ internal class FileLogger : MessageBridge
         }
         catch
         {
-            IsRunning(false);
+            SetRunning(false);
             // The loop is not awaited; the caller still gets the original exception through the
             // rethrow.
             _ = ReconnectLoopAsync();
@@ -142,7 +142,7 @@ internal class FileLogger : MessageBridge
                     try
                     {
                         await OpenWriterAsync();
-                        IsRunning(true);
+                        SetRunning(true);
                         Log2.LogInformation("FLT+CSV logger reconnected.");
                     }
                     catch (Exception ex)

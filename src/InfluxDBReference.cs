@@ -53,13 +53,13 @@ internal class InfluxDBReference : MessageBridge
         using var databases = await QueryAsync("SHOW DATABASES", false, ct);
         if (!ReadRows(databases).Any(row => row.Channel is null && row.Payload == _database))
             throw new InvalidOperationException($"[influxdb] database '{_database}' does not exist");
-        IsRunning(true);
+        SetRunning(true);
         Log2.LogInformation("[influxdb] connected");
     }
 
-    public override async Task StartAsync()
+    public override async Task StopAsync()
     {
-        IsRunning(false);
+        SetRunning(false);
         await _poll.StopAsync();
         Log2.LogInformation("[influxdb] stopped");
     }

@@ -84,15 +84,15 @@ internal class MQTTReference : MessageBridge
         _stopping = false;
         Log2.LogInformation($"[mqtt] connecting to {_host} port {_port}");
         await _client.ConnectAsync(_options, ct);
-        IsRunning(true);
+        SetRunning(true);
         Log2.LogInformation("[mqtt] connected");
     }
 
-    public override async Task StartAsync()
+    public override async Task StopAsync()
     {
         // Setting _stopping first keeps the disconnect below from starting the reconnect loop.
         _stopping = true;
-        IsRunning(false);
+        SetRunning(false);
         if (_client.IsConnected)
         {
             await _client.DisconnectAsync();
@@ -142,7 +142,7 @@ internal class MQTTReference : MessageBridge
     {
         if (_stopping || !IsRunning())
             return Task.CompletedTask;
-        IsRunning(false);
+        SetRunning(false);
         Log2.LogWarning($"[mqtt] connection lost: {e.Reason}");
         _ = ReconnectLoopAsync();
         return Task.CompletedTask;
@@ -174,7 +174,7 @@ internal class MQTTReference : MessageBridge
                         topics = _subscribed.ToArray();
                     foreach (var topic in topics)
                         await SubscribeTopicAsync(topic);
-                    IsRunning(true);
+                    SetRunning(true);
                     Log2.LogInformation("[mqtt] reconnected");
                 }
                 catch (Exception ex)

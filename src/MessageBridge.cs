@@ -19,7 +19,7 @@ internal abstract class MessageBridge
     private event EventHandler? Drained;
 
     /// <summary>
-    /// The poll period in milliseconds that ConnectAsync2 hands over; polled sources read it.
+    /// The poll period in milliseconds that ConnectAsync hands over; polled sources read it.
     /// </summary>
     protected int Interval { get; private set; } = 1000;
 
@@ -32,7 +32,7 @@ internal abstract class MessageBridge
     public abstract Task StartAsync(CancellationToken ct = default);
 
     /// <summary>Closes or stops the device.</summary>
-    public abstract Task StartAsync();
+    public abstract Task StopAsync();
 
     /// <summary>Writes one message to the device.</summary>
     public abstract Task DeliverAsync(BridgeMessage message);
@@ -42,7 +42,7 @@ internal abstract class MessageBridge
 
     protected bool IsRunning() => _running;
 
-    protected void IsRunning(bool running) => _running = running;
+    protected void SetRunning(bool running) => _running = running;
 
     public void SetFilter(TomlConfig config) => _filter = TransportFactory.Create(config);
 
@@ -57,7 +57,7 @@ internal abstract class MessageBridge
             _pendingCount = count;
     }
 
-    public async Task ConnectAsync2(MessageBridge target, int interval, ToggleState changesOnly)
+    public async Task ConnectAsync(MessageBridge target, int interval, ToggleState changesOnly)
     {
         lock (_publishLock)
         {
@@ -72,7 +72,7 @@ internal abstract class MessageBridge
     /// <summary>
     /// Stops forwarding; the returned task ends once the deliveries already handed on are done.
     /// </summary>
-    public Task DisconnectAsync2()
+    public Task DisconnectAsync()
     {
         lock (_publishLock)
         {

@@ -179,7 +179,7 @@ internal class OpcUaClientBridge : MessageBridge
         session.AddSubscription(subscription);
         await subscription.CreateAsync(cancel);
 
-        IsRunning(true);
+        SetRunning(true);
         Log2.LogInformation(StringTable.GetText413());
     }
 
@@ -268,12 +268,12 @@ internal class OpcUaClientBridge : MessageBridge
             && (securityMode == MessageSecurityMode.None
                 || string.Equals(ep.SecurityPolicyUri, securityPolicyUri, StringComparison.Ordinal));
 
-    public override async Task StartAsync()
+    public override async Task StopAsync()
     {
         // Setting this flag first keeps keep-alive failures raised during teardown from starting a
         // reconnect.
         disposing = true;
-        IsRunning(false);
+        SetRunning(false);
         reconnectHandler?.Dispose();
         reconnectHandler = null;
         if (session is not null)
@@ -308,10 +308,10 @@ internal class OpcUaClientBridge : MessageBridge
             return;
         if (!ServiceResult.IsBad(e.Status))
         {
-            IsRunning(true);
+            SetRunning(true);
             return;
         }
-        IsRunning(false);
+        SetRunning(false);
         if (disposing)
             return;
         Log2.LogWarning(StringTable.GetText305() + endpointUrl + StringTable.GetText245() + e.Status + StringTable.GetText246());
@@ -337,7 +337,7 @@ internal class OpcUaClientBridge : MessageBridge
             session.KeepAlive += OnSessionKeepAlive;
             oldSession?.Dispose();
         }
-        IsRunning(true);
+        SetRunning(true);
         Log2.LogInformation(StringTable.GetText306());
     }
 

@@ -58,14 +58,14 @@ internal class PersistentGreaterAlert : MessageBridge
         _server.Open(StringTable.GetText318(), true, _updateRate, 1, 0, 0, 0, out _groupHandle, out var revisedRate, ref iid, out _group);
         var rate = revisedRate > 0 ? revisedRate : _updateRate;
         _poll.Start(() => rate, PollAsync, "[opcda] read failed: ");
-        IsRunning(true);
+        SetRunning(true);
         Log2.LogInformation($"[opcda] connected, update rate {revisedRate} ms");
         return Task.CompletedTask;
     }
 
-    public override async Task StartAsync()
+    public override async Task StopAsync()
     {
-        IsRunning(false);
+        SetRunning(false);
         await _poll.StopAsync();
         if (_group is IItemCollection itemManagement)
         {

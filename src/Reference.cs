@@ -111,13 +111,13 @@ internal class Reference : MessageBridge
         await using (var connection = await _dataSource.OpenConnectionAsync(ct))
         {
         }
-        IsRunning(true);
+        SetRunning(true);
         Log2.LogInformation("[postgresql] connected");
     }
 
-    public override async Task StartAsync()
+    public override async Task StopAsync()
     {
-        IsRunning(false);
+        SetRunning(false);
         await _poll.StopAsync();
         await _dataSource.DisposeAsync();
         Log2.LogInformation("[postgresql] stopped");

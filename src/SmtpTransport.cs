@@ -109,18 +109,18 @@ internal class SmtpTransport : MessageBridge
     {
         _stopping = false;
         await ConnectAsync(ct);
-        IsRunning(true);
+        SetRunning(true);
     }
 
     /// <summary>
     /// Stops the transport: ends the reconnect loop and, when connected,
     /// disconnects from the server.
     /// </summary>
-    public override async Task StartAsync()
+    public override async Task StopAsync()
     {
         // Setting _stopping first lets a running reconnect loop leave at its next check instead of
         // reconnecting after the stop.
-        _stopping = true; IsRunning(false);
+        _stopping = true; SetRunning(false);
         // The semaphore keeps the disconnect from running during a send or a reconnect attempt.
         await _gate.WaitAsync();
         try
@@ -163,7 +163,7 @@ internal class SmtpTransport : MessageBridge
         {
             // IsRunning must be false before the loop starts, or the loop's while condition ends
             // it at once.
-            IsRunning(false);
+            SetRunning(false);
             // Fire-and-forget: the caller gets the original error while reconnection carries on in
             // the background.
             _ = TestConnectionAsync(); // start the reconnect loop
@@ -231,7 +231,7 @@ internal class SmtpTransport : MessageBridge
                         await _client.DisconnectAsync(quit: false);
 
                     await ConnectAsync(CancellationToken.None);
-                    IsRunning(true);
+                    SetRunning(true);
                     Log2.LogInformation("[write] email: connection OK");
                 }
                 catch (Exception ex)

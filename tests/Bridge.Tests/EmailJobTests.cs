@@ -21,10 +21,10 @@ public class EmailJobTests
         var pinned = DeviceFactory.CreateSecondaryDevice(TestSupport.LoadConfig(Target(port, $"to = \"a@example.com, ,b@example.com,\"\nca-certificate = \"{ca}\"")));
         await pinned.StartAsync(CancellationToken.None);
         var source = new RecordingBridge();
-        await source.ConnectAsync2(pinned, 1000, ToggleState.Off);
+        await source.ConnectAsync(pinned, 1000, ToggleState.Off);
         source.Send(channel, "21.5");
-        await source.DisconnectAsync2();
-        await pinned.StartAsync();
+        await source.DisconnectAsync();
+        await pinned.StopAsync();
         var mail = Directory.GetFiles(Path.Combine(MailDir, "new")).Select(File.ReadAllText).Single(m => m.Contains("Subject: " + channel));
         Assert.Contains("X-RcptTo: a@example.com, b@example.com", mail);
         Assert.EndsWith("\n\n21.5", mail.ReplaceLineEndings("\n").TrimEnd());
@@ -35,7 +35,7 @@ public class EmailJobTests
 
         var disabled = DeviceFactory.CreateSecondaryDevice(TestSupport.LoadConfig(Target(port, "to = \"a@example.com\"\ndisable-certificate-validation = \"true\"")));
         await disabled.StartAsync(CancellationToken.None);
-        await disabled.StartAsync();
+        await disabled.StopAsync();
         Assert.Contains("[write] email: WARNING: certificate validation disabled - accepting self-signed server certificates", TestSupport.Logs());
     }
 

@@ -13,7 +13,7 @@ public class FileLoggerTests
             var logger = new FileLogger(path, "TRUE");
             await logger.StartAsync(CancellationToken.None);
             await logger.DeliverAsync(new BridgeMessage("s/" + run, "a,\"b\"\nc", "t"));
-            await logger.StartAsync();
+            await logger.StopAsync();
         }
         Assert.Equal("Channel,Timestamp,Payload\ns/0,t,\"a,\"\"b\"\"\nc\"\ns/1,t,\"a,\"\"b\"\"\nc\"\n", File.ReadAllText(path));
     }
@@ -25,7 +25,7 @@ public class FileLoggerTests
         var logger = new FileLogger(Path.Combine(dir, "b-{{DATE}}.csv"), "");
         await logger.StartAsync(CancellationToken.None);
         await logger.DeliverAsync(new BridgeMessage("c", "1", "t"));
-        await logger.StartAsync();
+        await logger.StopAsync();
         Assert.Equal("c,t,1\n", File.ReadAllText(Path.Combine(dir, $"b-{DateTime.Now:yyyy-MM-dd}.csv")));
     }
 }

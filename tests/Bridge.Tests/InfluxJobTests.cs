@@ -23,7 +23,7 @@ public class InfluxJobTests
         await target.StartAsync(CancellationToken.None);
         await target.DeliverAsync(new BridgeMessage("s a,1", "say \"hi\"", "2026-01-02T03:04:05.6781Z"));
         await target.DeliverAsync(new BridgeMessage("s a,1", "2", "2026-01-02T03:04:05.6782Z"));
-        await target.StartAsync();
+        await target.StopAsync();
         Assert.Contains("[\"2026-01-02T03:04:05.6781Z\",\"s a,1\",\"say \\\"hi\\\"\"],[\"2026-01-02T03:04:05.6782Z\",\"s a,1\",\"2\"]", await InfluxAsync("SELECT channel, payload FROM w"));
     }
 
@@ -38,18 +38,18 @@ public class InfluxJobTests
         var source = DeviceFactory.CreatePrimaryDevice(TestSupport.LoadConfig(toml));
         await source.StartAsync(CancellationToken.None);
         var target = new RecordingBridge();
-        await source.ConnectAsync2(target, 100, ToggleState.Off);
+        await source.ConnectAsync(target, 100, ToggleState.Off);
         await TestSupport.WaitUntil(() => target.Delivered.Count >= 2);
-        await source.DisconnectAsync2();
-        await source.StartAsync();
+        await source.DisconnectAsync();
+        await source.StopAsync();
         Assert.Equal(["a1", "c3"], target.Delivered.Take(2).Select(m => m.Channel + m.Payload));
 
         var broken = DeviceFactory.CreatePrimaryDevice(TestSupport.LoadConfig(toml.Replace("SELECT last", "SELEC last")));
         await broken.StartAsync(CancellationToken.None);
         TestSupport.ClearLogs();
-        await broken.ConnectAsync2(target, 100, ToggleState.Off);
+        await broken.ConnectAsync(target, 100, ToggleState.Off);
         await TestSupport.WaitUntil(() => TestSupport.Logs().Count(l => l.StartsWith("[influxdb] query failed: error parsing query", StringComparison.Ordinal)) >= 2);
-        await broken.StartAsync();
+        await broken.StopAsync();
     }
 
     [Fact]

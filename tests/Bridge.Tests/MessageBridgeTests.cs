@@ -8,7 +8,7 @@ public class MessageBridgeTests
     {
         var source = new RecordingBridge(["a", "b"]);
         var target = new RecordingBridge();
-        await source.ConnectAsync2(target, 1000, ToggleState.Off);
+        await source.ConnectAsync(target, 1000, ToggleState.Off);
         return (source, target);
     }
 
@@ -20,7 +20,7 @@ public class MessageBridgeTests
         source.Send("a", "1");
         source.Send("b", "2");
         source.Send("a", "1");
-        await source.DisconnectAsync2();
+        await source.DisconnectAsync();
         Assert.Equal(["1", "2", "1"], target.Delivered.Select(m => m.Payload));
         Assert.True(DateTime.TryParse(target.Delivered[0].Timestamp, out _));
         source.Send("a", "3");
@@ -37,15 +37,15 @@ public class MessageBridgeTests
         target.OnDeliver = m => m.Payload == "1" ? throw new IOException("disk full") : Task.CompletedTask;
         for (var i = 1; i <= 4; i++)
             source.Send("a", i.ToString());
-        await source.DisconnectAsync2();
+        await source.DisconnectAsync();
         Assert.Equal(["2"], target.Delivered.Select(m => m.Payload));
         Assert.Equal(1, drained);
         Assert.True(TestSupport.Logged("Delivery of a failed: disk full"));
 
         source.SetPendingCount(-1);
-        await source.ConnectAsync2(target, 1000, ToggleState.Off);
+        await source.ConnectAsync(target, 1000, ToggleState.Off);
         source.Send("a", "5");
-        await source.DisconnectAsync2();
+        await source.DisconnectAsync();
         Assert.Equal(["2", "5"], target.Delivered.Select(m => m.Payload));
         Assert.Equal(1, drained);
     }

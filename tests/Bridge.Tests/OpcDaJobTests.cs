@@ -72,12 +72,12 @@ public class OpcDaJobTests
         TestSupport.ClearLogs();
         await source.StartAsync(CancellationToken.None);
         var target = new RecordingBridge();
-        await source.ConnectAsync2(target, 1000, ToggleState.On);
+        await source.ConnectAsync(target, 1000, ToggleState.On);
         await TestSupport.WaitUntil(() => target.Delivered.Count >= 2);
         server.Values["good"] = (0xC0, 2.5);
         await TestSupport.WaitUntil(() => target.Delivered.Count >= 3);
-        await source.DisconnectAsync2();
-        await source.StartAsync();
+        await source.DisconnectAsync();
+        await source.StopAsync();
 
         Assert.Equal(["good=1.5", "uncertain=u", "good=2.5"], target.Delivered.Select(m => m.Channel + "=" + m.Payload));
         Assert.Contains("[opcda] item missing: Unknown item ID", TestSupport.Logs());

@@ -84,10 +84,10 @@ public class OpcUaJobTests
         var target = DeviceFactory.CreateSecondaryDevice(config);
         await target.StartAsync(CancellationToken.None);
         var source = new RecordingBridge();
-        await source.ConnectAsync2(target, 1000, ToggleState.Off);
+        await source.ConnectAsync(target, 1000, ToggleState.Off);
         foreach (var (node, value) in new[] { ("Count", "5"), ("Count", "abc"), ("Nope", "1") })
             source.Send("ns=2;s=" + node, value);
-        await source.DisconnectAsync2();
+        await source.DisconnectAsync();
         Assert.True(server.Printed("write ns=2;s=Count = 5: Good"));
         Assert.Contains("Delivery of ns=2;s=Count failed: [opcua] cannot convert 'abc' to Int32 for ns=2;s=Count: The input string 'abc' was not in a correct format.", TestSupport.Logs());
         Assert.Contains("Delivery of ns=2;s=Nope failed: [opcua] cannot read the data type of 'ns=2;s=Nope'", TestSupport.Logs());
@@ -98,7 +98,7 @@ public class OpcUaJobTests
         await TestSupport.WaitUntil(() => TestSupport.Logged("[opcua] reconnected"));
         var error = await Assert.ThrowsAsync<InvalidOperationException>(() => target.DeliverAsync(new BridgeMessage("ns=2;s=Count", "6", "t")));
         Assert.Equal("[opcua] write to ns=2;s=Count failed: BadTypeMismatch", error.Message);
-        await target.StartAsync();
+        await target.StopAsync();
         server.Dispose();
     }
 
@@ -111,7 +111,7 @@ public class OpcUaJobTests
         TestSupport.ClearLogs();
         var accepting = new OpcUaClientBridge(url, "", "", "", null, null, "true", $"{dir}/pki", null, null, null, null, null);
         await accepting.StartAsync(CancellationToken.None);
-        await accepting.StartAsync();
+        await accepting.StopAsync();
         Assert.Contains("[opcua] accepting the untrusted server certificate CN=OpcUaServer because certificate validation is disabled", TestSupport.Logs());
         var signOnly = new OpcUaClientBridge(url, "", "sign", "", null, null, null, $"{dir}/pki", null, null, null, null, null);
         Assert.Equal($"[opcua] no endpoint at {url}/ with security mode 'Sign' and policy 'http://opcfoundation.org/UA/SecurityPolicy#Basic256Sha256'",

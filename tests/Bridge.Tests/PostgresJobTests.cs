@@ -28,15 +28,15 @@ public class PostgresJobTests
             + Server($"table = \"{table}\"\ncolumns = [\"ch\", \"val\", \"at\"]\npassword-env = \"BRIDGE_TEST_PG_PASSWORD\"")));
         await target.StartAsync(CancellationToken.None);
         var source = new RecordingBridge(["s"]);
-        await source.ConnectAsync2(target, 1000, ToggleState.Off);
+        await source.ConnectAsync(target, 1000, ToggleState.Off);
         source.Send("s/1", "21.5");
-        await source.DisconnectAsync2();
+        await source.DisconnectAsync();
         Assert.Equal(["s/1|21.5|True"], await SqlAsync($"SELECT ch, val, at > now() - interval '1 minute' FROM \"{table}\""));
         await SqlAsync($"DROP TABLE \"{table}\"");
-        await source.ConnectAsync2(target, 1000, ToggleState.Off);
+        await source.ConnectAsync(target, 1000, ToggleState.Off);
         source.Send("s/1", "22");
-        await source.DisconnectAsync2();
-        await target.StartAsync();
+        await source.DisconnectAsync();
+        await target.StopAsync();
         Assert.Contains(TestSupport.Logs(), l => l.StartsWith("Delivery of s/1 failed:", StringComparison.Ordinal) && l.Contains(table));
     }
 
@@ -50,13 +50,13 @@ public class PostgresJobTests
             + "[write]\ntype = \"file\"\n"));
         await source.StartAsync(CancellationToken.None);
         var target = new RecordingBridge();
-        await source.ConnectAsync2(target, 100, ToggleState.On);
+        await source.ConnectAsync(target, 100, ToggleState.On);
         await TestSupport.WaitUntil(() => target.Delivered.Count >= 2);
         await SqlAsync($"UPDATE {table} SET payload = '4' WHERE channel = 'a'");
         await TestSupport.WaitUntil(() => target.Delivered.Count >= 3);
         await Task.Delay(300);
-        await source.DisconnectAsync2();
-        await source.StartAsync();
+        await source.DisconnectAsync();
+        await source.StopAsync();
         Assert.Equal(["a1", "c3", "a4"], target.Delivered.Select(m => m.Channel + m.Payload));
     }
 

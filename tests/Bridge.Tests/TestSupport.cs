@@ -107,7 +107,7 @@ internal sealed class RecordingBridge : MessageBridge
 
     public override Task StartAsync(CancellationToken ct = default) => Task.CompletedTask;
 
-    public override Task StartAsync() => Task.CompletedTask;
+    public override Task StopAsync() => Task.CompletedTask;
 
     public override async Task DeliverAsync(BridgeMessage message)
     {
