@@ -27,11 +27,11 @@ internal class SmtpTransport : MessageBridge
     private readonly IReadOnlyList<MailboxAddress> _recipients;
     private readonly SmtpClient _client = new();
     private readonly SemaphoreSlim _gate = new(1, 1);
-    private readonly SemaphoreSlim _testLock = new(1, 1);
+    private readonly SemaphoreSlim _reconnectLock = new(1, 1);
     private bool _stopping;
 
-    private static readonly TimeSpan TestBackoffInitial = TimeSpan.FromSeconds(1);
-    private static readonly TimeSpan TestBackoffMax = TimeSpan.FromSeconds(30);
+    private static readonly TimeSpan ReconnectBackoffInitial = TimeSpan.FromSeconds(1);
+    private static readonly TimeSpan ReconnectBackoffMax = TimeSpan.FromSeconds(30);
 
     /// <summary>
     /// Creates the transport from <c>[write]</c> config:
@@ -166,7 +166,7 @@ internal class SmtpTransport : MessageBridge
             SetRunning(false);
             // Fire-and-forget: the caller gets the original error while reconnection carries on in
             // the background.
-            _ = TestConnectionAsync(); // start the reconnect loop
+            _ = ReconnectLoopAsync(); // start the reconnect loop
             throw;
         }
         finally
@@ -204,15 +204,15 @@ internal class SmtpTransport : MessageBridge
     /// stopping. Waits before each attempt, doubling the wait after a failure
     /// (up to 30s). Only one loop runs at a time; a second call returns at once.
     /// </summary>
-    private async Task TestConnectionAsync()
+    private async Task ReconnectLoopAsync()
     {
         // A zero timeout makes this a try-lock, so concurrent send failures start just one loop.
-        if (!await _testLock.WaitAsync(0))
+        if (!await _reconnectLock.WaitAsync(0))
             return;
 
         try
         {
-            var delay = TestBackoffInitial;
+            var delay = ReconnectBackoffInitial;
 
             while (!_stopping && !IsRunning())
             {
@@ -239,7 +239,7 @@ internal class SmtpTransport : MessageBridge
                     Log2.LogWarning($"[write] email: connection test failed: {ex.Message}; retrying in {delay.TotalSeconds:F0}s");
                     // The wait doubles 1, 2, 4, 8, 16 and then stays at 30 seconds. The log shows
                     // the wait that was just used, not the new one.
-                    delay = TimeSpan.FromSeconds(Math.Min(delay.TotalSeconds * 2, TestBackoffMax.TotalSeconds));
+                    delay = TimeSpan.FromSeconds(Math.Min(delay.TotalSeconds * 2, ReconnectBackoffMax.TotalSeconds));
                 }
                 finally
                 {
@@ -249,7 +249,7 @@ internal class SmtpTransport : MessageBridge
         }
         finally
         {
-            _testLock.Release();
+            _reconnectLock.Release();
         }
     }
 
