@@ -53,9 +53,9 @@ internal class OpcUaClientBridge : MessageBridge
                 _ => throw new FormatException(StringTable.GetText275())
             };
 
-        var sp = StringTable.GetText276();
+        var policyUri = StringTable.GetText276();
         if (!string.IsNullOrWhiteSpace(policy))
-            sp = policy.Trim().ToLowerInvariant() switch
+            policyUri = policy.Trim().ToLowerInvariant() switch
             {
                 var v when v == StringTable.GetText272() => StringTable.GetText280(),
                 var v when v == StringTable.GetText277() => StringTable.GetText276(),
@@ -65,7 +65,7 @@ internal class OpcUaClientBridge : MessageBridge
             };
         // A signing or encrypting mode cannot pair with the policy chosen for "none", so the
         // mismatch is rejected at construction rather than left to fail at endpoint selection.
-        if (mode != MessageSecurityMode.None && sp == StringTable.GetText280())
+        if (mode != MessageSecurityMode.None && policyUri == StringTable.GetText280())
             throw new FormatException(StringTable.GetText284());
 
         var accept = false;
@@ -76,37 +76,37 @@ internal class OpcUaClientBridge : MessageBridge
         if (accept)
             Log2.LogWarning(StringTable.GetText159());
 
-        var skt = 60;
+        var sessionTimeoutSeconds = 60;
         if (!string.IsNullOrWhiteSpace(sessionTimeout))
         {
-            if (!int.TryParse(sessionTimeout, out skt) || skt <= 0)
+            if (!int.TryParse(sessionTimeout, out sessionTimeoutSeconds) || sessionTimeoutSeconds <= 0)
                 throw new FormatException(StringTable.GetText285());
         }
 
-        var ck = 5;
+        var keepAliveSeconds = 5;
         if (!string.IsNullOrWhiteSpace(keepAlive))
         {
-            if (!int.TryParse(keepAlive, out ck) || ck <= 0)
+            if (!int.TryParse(keepAlive, out keepAliveSeconds) || keepAliveSeconds <= 0)
                 throw new FormatException(StringTable.GetText286());
         }
 
-        var cm = 1000;
+        var publishingInterval = 1000;
         if (!string.IsNullOrWhiteSpace(publishing))
         {
-            if (!int.TryParse(publishing, out cm) || cm <= 0)
+            if (!int.TryParse(publishing, out publishingInterval) || publishingInterval <= 0)
                 throw new FormatException(StringTable.GetText287());
         }
 
-        var cn = 1000;
+        var samplingInterval = 1000;
         if (!string.IsNullOrWhiteSpace(sampling))
         {
-            if (!int.TryParse(sampling, out cn) || cn <= 0)
+            if (!int.TryParse(sampling, out samplingInterval) || samplingInterval <= 0)
                 throw new FormatException(StringTable.GetText288());
         }
 
-        var qp = StatusFilter.AcceptAll;
+        var qualityFilter = StatusFilter.AcceptAll;
         if (!string.IsNullOrWhiteSpace(quality))
-            qp = quality.Trim().ToLowerInvariant() switch
+            qualityFilter = quality.Trim().ToLowerInvariant() switch
             {
                 var v when v == StringTable.GetText249() => StatusFilter.AcceptAll,
                 var v when v == StringTable.GetText250() => StatusFilter.GoodOnly,
@@ -119,7 +119,7 @@ internal class OpcUaClientBridge : MessageBridge
         // unique.
         appName = string.IsNullOrWhiteSpace(name) ? StringTable.GetText242() + Guid.NewGuid().ToString() : name;
         securityMode = mode;
-        securityPolicyUri = sp;
+        securityPolicyUri = policyUri;
         username = string.IsNullOrWhiteSpace(user) ? null : user.Trim();
         // With no username the password is unused, because the identity built in StartAsync is
         // anonymous whenever username is null.
@@ -128,17 +128,17 @@ internal class OpcUaClientBridge : MessageBridge
         pkiRoot = string.IsNullOrWhiteSpace(pkiDir) ? StringTable.GetText289() : pkiDir.Trim();
         // Seconds become milliseconds here. The default of 60 gives 60000. Very large inputs
         // overflow the int multiplication before the cast to uint.
-        sessionTimeoutMs = (uint)(skt * 1000);
+        sessionTimeoutMs = (uint)(sessionTimeoutSeconds * 1000);
         // Keep-alive is given in seconds but stored in milliseconds, so the default of 5 becomes
         // 5000.
-        keepAliveMs = ck * 1000;
-        publishingMs = cm;
-        samplingMs = cn;
+        keepAliveMs = keepAliveSeconds * 1000;
+        publishingMs = publishingInterval;
+        samplingMs = samplingInterval;
         // Queue depth covers two publishing intervals' worth of samples, rounded up and never
         // below 1. Example: publishing 1000 ms, sampling 250 ms gives ceil(4) * 2 = 8; sampling
         // slower than publishing, such as 1000 / 3000, gives ceil(0.33) * 2 = 2.
         queueSize = (uint)Math.Max(1, (int)Math.Ceiling(publishingMs / (double)samplingMs) * 2);
-        qualityPolicy = qp;
+        qualityPolicy = qualityFilter;
         Log2.LogInformation(StringTable.GetText290() + endpointUrl);
     }
 
@@ -216,7 +216,7 @@ internal class OpcUaClientBridge : MessageBridge
         cfg.CertificateValidator.CertificateValidation += OnCertificateValidation;
         // Passing true lets the check create a certificate when none is present. Failure is fatal
         // because secure endpoints cannot be used without one.
-        if (!await appInstance.CheckApplicationInstanceCertificatesAsync(true, (ushort)240, cancel))
+        if (!await appInstance.CheckApplicationInstanceCertificatesAsync(true, 240, cancel))
             throw new InvalidOperationException(StringTable.GetText410());
 
         if (Directory.Exists(ownCertsDir))
@@ -256,11 +256,10 @@ internal class OpcUaClientBridge : MessageBridge
         var endpoints = await client.GetEndpointsAsync(null, cancel);
         // The first endpoint matching the configured mode and policy wins. With mode None, the
         // policy is ignored.
-        var chosen = endpoints.FirstOrDefault(MatchesSecurity)
+        return endpoints.FirstOrDefault(MatchesSecurity)
             ?? throw new InvalidOperationException(StringTable.GetText428()
                 + endpointUrl + StringTable.GetText429() + securityMode
                 + StringTable.GetText430() + securityPolicyUri + StringTable.GetText3());
-        return chosen;
     }
 
     private bool MatchesSecurity(EndpointDescription ep)
@@ -384,7 +383,7 @@ internal class OpcUaClientBridge : MessageBridge
             if (e.NotificationValue is not MonitoredItemNotification notification)
                 return;
             var dataValue = notification.Value;
-            if (!WriteQualityAccepted(dataValue.StatusCode))
+            if (!QualityAccepted(dataValue.StatusCode))
             {
                 Log2.LogWarning(StringTable.GetText302() + item.StartNodeId + StringTable.GetText303() + dataValue.StatusCode + StringTable.GetText72());
                 return;
@@ -398,7 +397,7 @@ internal class OpcUaClientBridge : MessageBridge
         }
     }
 
-    private bool WriteQualityAccepted(StatusCode code) => qualityPolicy switch
+    private bool QualityAccepted(StatusCode code) => qualityPolicy switch
     {
         StatusFilter.AcceptAll => true,
         StatusFilter.GoodOnly => StatusCode.IsGood(code),
