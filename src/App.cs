@@ -18,12 +18,12 @@ namespace App
 
     internal class Program
     {
-        private static async Task<int> Main(string[] m)
+        private static async Task<int> Main(string[] args)
         {
-            IReadOnlyDictionary<string, string> p;
+            IReadOnlyDictionary<string, string> options;
             try
             {
-                p = ArgumentParser.ParseArgs(m);
+                options = ArgumentParser.ParseArgs(args);
             }
             catch (ArgumentException ex)
             {
@@ -41,14 +41,14 @@ namespace App
             };
             // Any option outside the four accepted keys ends the run with exit code 1 before
             // logging or hosting starts. Key matching ignores case.
-            var unsupportedKey = p.Keys.FirstOrDefault(unsupportedKey => !acceptedKeys.Contains(unsupportedKey));
+            var unsupportedKey = options.Keys.FirstOrDefault(key => !acceptedKeys.Contains(key));
             if (unsupportedKey != null)
             {
                 Console.Error.WriteLine(StringTable.GetText310() + unsupportedKey + StringTable.GetText3());
                 return 1;
             }
 
-            if (p.ContainsKey(StringTable.GetText307()))
+            if (options.ContainsKey(StringTable.GetText307()))
             {
                 var installedVersion = typeof(Program).Assembly
                     .GetCustomAttribute<AssemblyInformationalVersionAttribute>()
@@ -59,7 +59,7 @@ namespace App
                 return 0;
             }
 
-            var configPath = ResolvePath(p, baseDir);
+            var configPath = ResolvePath(options, baseDir);
             // The config path is resolved against the base directory first, so a relative path
             // from the command line never depends on the caller's working directory. Changing the
             // current directory afterwards matters for services, which start in the system
@@ -69,7 +69,7 @@ namespace App
             var logLevel = LogEventLevel.Information;
             // A missing or blank level keeps Information. A value that Enum.TryParse rejects ends
             // the run with exit code 1.
-            if (p.TryGetValue(StringTable.GetText308(), out var logLevelArg)
+            if (options.TryGetValue(StringTable.GetText308(), out var logLevelArg)
                 && !string.IsNullOrWhiteSpace(logLevelArg)
                 && !Enum.TryParse(logLevelArg, true, out logLevel))
             {
@@ -82,7 +82,7 @@ namespace App
                 .WriteTo.Console(outputTemplate: StringTable.GetText313());
 
             string? fileLogDirectory = null;
-            if (p.TryGetValue(StringTable.GetText309(), out var logFileArg)
+            if (options.TryGetValue(StringTable.GetText309(), out var logFileArg)
                 && !string.IsNullOrWhiteSpace(logFileArg))
             {
                 fileLogDirectory = Path.GetFullPath(logFileArg, baseDir);
@@ -107,7 +107,7 @@ namespace App
 
             try
             {
-                var builder = Host.CreateApplicationBuilder(m);
+                var builder = Host.CreateApplicationBuilder(args);
 
                 // Keep the normal host but log through Serilog alone.
                 builder.Logging.ClearProviders();

@@ -10,36 +10,36 @@ internal static class ArgumentParser
         var lookup = new Dictionary<string, string?>(StringComparer.OrdinalIgnoreCase);
         for (var i = 0; i < args.Length; i++)
         {
-            var v = args[i];
-            if (string.IsNullOrWhiteSpace(v))
+            var arg = args[i];
+            if (string.IsNullOrWhiteSpace(arg))
             {
                 continue;
             }
-            if (v.StartsWith(Strings.StringTable.GetText0(), StringComparison.Ordinal))
+            if (arg.StartsWith(Strings.StringTable.GetText0(), StringComparison.Ordinal))
             {
                 // The key drops the first two characters, so the prefix tested above is taken to
                 // be two characters long.
-                var k = v[2..];
-                string? val = null;
+                var key = arg[2..];
+                string? value = null;
                 // The next argument is consumed as the value only when it does not itself start
                 // with the key prefix.
                 if (i + 1 < args.Length && !args[i + 1].StartsWith(Strings.StringTable.GetText0()))
                 {
-                    val = args[i + 1];
+                    value = args[i + 1];
                     i++;
                 }
-                lookup[k] = val;
+                lookup[key] = value;
             }
-            else if (v.StartsWith(Strings.StringTable.GetText1(), StringComparison.Ordinal) && v.Length > 1)
+            else if (arg.StartsWith(Strings.StringTable.GetText1(), StringComparison.Ordinal) && arg.Length > 1)
             {
                 // A lone prefix character is rejected by the length check and falls through to the
                 // exception.
-                lookup[v[1..]] = null;
+                lookup[arg[1..]] = null;
             }
             else
             {
                 // Any bare argument that is not a key or a flag aborts parsing.
-                throw new ArgumentException(Strings.StringTable.GetText2() + v + Strings.StringTable.GetText3(), Strings.StringTable.GetText4());
+                throw new ArgumentException(Strings.StringTable.GetText2() + arg + Strings.StringTable.GetText3(), Strings.StringTable.GetText4());
             }
         }
         return lookup;
