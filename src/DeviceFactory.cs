@@ -3,7 +3,7 @@ namespace App;
 internal static class DeviceFactory
 {
     /// <summary>
-    /// Builds the output side from the reference table; the type name is matched case-insensitively
+    /// Builds the output side from the [write] table; the type name is matched case-insensitively
     /// after lowering.
     /// </summary>
     public static MessageBridge CreateSecondaryDevice(TomlConfig config)
@@ -86,7 +86,7 @@ internal static class DeviceFactory
     }
 
     /// <summary>
-    /// Builds the input side from the global table; it supports one type the secondary does not and
+    /// Builds the input side from the [read] table; it supports one type the secondary does not and
     /// lacks the file and mail types.
     /// </summary>
     public static MessageBridge CreatePrimaryDevice(TomlConfig config)

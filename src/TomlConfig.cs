@@ -11,8 +11,8 @@ namespace App;
 /// </summary>
 internal class TomlConfig
 {
-    private readonly TomlTable _global;
-    private readonly TomlTable _reference;
+    private readonly TomlTable _primary;
+    private readonly TomlTable _secondary;
 
     public TomlConfig(string path)
     {
@@ -29,40 +29,40 @@ internal class TomlConfig
         // check.
         TomlTable model = Tomlyn.TomlSerializer.Deserialize<TomlTable>(text)
             ?? new TomlTable();
-        if (!model.TryGetValue(Strings.StringTable.GetText76(), out object? rawGlobal) || rawGlobal is not TomlTable globaltable)
+        if (!model.TryGetValue(Strings.StringTable.GetText76(), out object? rawPrimary) || rawPrimary is not TomlTable primaryTable)
         {
             throw new FormatException(Strings.StringTable.GetText77());
         }
         // A type key present with a null value is treated as missing.
-        if (!globaltable.TryGetValue(Strings.StringTable.GetText14(), out object? rawType) || rawType == null)
+        if (!primaryTable.TryGetValue(Strings.StringTable.GetText14(), out object? rawType) || rawType == null)
         {
             throw new FormatException(Strings.StringTable.GetText78());
         }
-        _global = globaltable;
-        if (!model.TryGetValue(Strings.StringTable.GetText79(), out object? rawReference) || rawReference is not TomlTable referencetable)
+        _primary = primaryTable;
+        if (!model.TryGetValue(Strings.StringTable.GetText79(), out object? rawSecondary) || rawSecondary is not TomlTable secondaryTable)
         {
             throw new FormatException(Strings.StringTable.GetText80());
         }
-        if (!referencetable.TryGetValue(Strings.StringTable.GetText14(), out object? rawReferenceType) || rawReferenceType == null)
+        if (!secondaryTable.TryGetValue(Strings.StringTable.GetText14(), out object? rawSecondaryType) || rawSecondaryType == null)
         {
             throw new FormatException(Strings.StringTable.GetText81());
         }
-        _reference = referencetable;
+        _secondary = secondaryTable;
     }
 
-    public string GetPrimarySetting(string key) => GetValue(_global, key);
+    public string GetPrimarySetting(string key) => GetValue(_primary, key);
 
-    public string GetSecondarySetting(string key) => GetValue(_reference, key);
+    public string GetSecondarySetting(string key) => GetValue(_secondary, key);
 
-    public string? GetPrimaryEnvValue(string key) => GetEnvValue(_global, key);
+    public string? GetPrimaryEnvValue(string key) => GetEnvValue(_primary, key);
 
-    public string? GetSecondaryEnvValue(string key) => GetEnvValue(_reference, key);
+    public string? GetSecondaryEnvValue(string key) => GetEnvValue(_secondary, key);
 
     public IReadOnlyList<string> GetPrimaryList(string key)
-        => GetList(_global, Strings.StringTable.GetText76(), key);
+        => GetList(_primary, Strings.StringTable.GetText76(), key);
 
     public IReadOnlyList<string> GetSecondaryList(string key)
-        => GetList(_reference, Strings.StringTable.GetText79(), key);
+        => GetList(_secondary, Strings.StringTable.GetText79(), key);
 
     private static string GetValue(TomlTable table, string key)
     {
@@ -87,31 +87,31 @@ internal class TomlConfig
     }
 
     /// <summary>
-    /// key is only used in error messages; variable is the lookup name and is trimmed and lowered
+    /// tableName is only used in error messages; key is the lookup name and is trimmed and lowered
     /// first.
     /// </summary>
-    private static IReadOnlyList<string> GetList(TomlTable table, string key, string variable)
+    private static IReadOnlyList<string> GetList(TomlTable table, string tableName, string key)
     {
-        string lookup = variable.Trim().ToLowerInvariant();
+        string lookup = key.Trim().ToLowerInvariant();
         if (!table.TryGetValue(lookup, out object? value) || value is null)
         {
             // An absent list gives an empty array, so callers never get null.
             return Array.Empty<string>();
         }
-        if (value is not TomlArray raw)
+        if (value is not TomlArray array)
         {
-            throw new FormatException($"{Strings.StringTable.GetText83()}{key}{Strings.StringTable.GetText84()}{lookup}{Strings.StringTable.GetText85()}");
+            throw new FormatException($"{Strings.StringTable.GetText83()}{tableName}{Strings.StringTable.GetText84()}{lookup}{Strings.StringTable.GetText85()}");
         }
 
         var result = new List<string>();
-        foreach (object? item in raw)
+        foreach (object? item in array)
         {
             // Every element must be a string; one mixed entry rejects the whole list.
-            if (item is not string raw_item)
+            if (item is not string text)
             {
-                throw new FormatException($"{Strings.StringTable.GetText83()}{key}{Strings.StringTable.GetText84()}{lookup}{Strings.StringTable.GetText85()}");
+                throw new FormatException($"{Strings.StringTable.GetText83()}{tableName}{Strings.StringTable.GetText84()}{lookup}{Strings.StringTable.GetText85()}");
             }
-            result.Add(raw_item);
+            result.Add(text);
         }
         return result;
     }
