@@ -24,7 +24,7 @@ internal sealed class BridgeWorker : BackgroundService
         ToggleState mode;
         try
         {
-            configuration = new TomlConfig(_settings.Name);
+            configuration = new TomlConfig(_settings.Path);
             interval = ReadInterval(configuration);
             mode = ReadMode(configuration);
         }

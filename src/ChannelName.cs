@@ -3,4 +3,4 @@ namespace App;
 /// <summary>
 /// Carries the settings file path passed to TomlConfig.
 /// </summary>
-internal sealed record ChannelName(string Name);
+internal sealed record ChannelName(string Path);
