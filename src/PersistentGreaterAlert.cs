@@ -21,7 +21,7 @@ internal class PersistentGreaterAlert : MessageBridge
     private readonly string _quality;
     private readonly List<(int Handle, string Item)> _items = new();
     private readonly PollLoop _poll = new();
-    private IFileEnumerator? _server;
+    private IOPCServer? _server;
     private object? _group;
     private int _groupHandle;
 
@@ -53,9 +53,9 @@ internal class PersistentGreaterAlert : MessageBridge
 
     public override Task StartAsync(CancellationToken ct = default)
     {
-        _server = (IFileEnumerator)CreateServer(_progId, _host);
-        var iid = typeof(IItemCollection).GUID;
-        _server.Open(StringTable.GetText318(), true, _updateRate, 1, 0, 0, 0, out _groupHandle, out var revisedRate, ref iid, out _group);
+        _server = (IOPCServer)CreateServer(_progId, _host);
+        var iid = typeof(IOPCItemMgt).GUID;
+        _server.AddGroup(StringTable.GetText318(), true, _updateRate, 1, 0, 0, 0, out _groupHandle, out var revisedRate, ref iid, out _group);
         var rate = revisedRate > 0 ? revisedRate : _updateRate;
         _poll.Start(() => rate, PollAsync, "[opcda] read failed: ");
         SetRunning(true);
@@ -67,15 +67,15 @@ internal class PersistentGreaterAlert : MessageBridge
     {
         SetRunning(false);
         await _poll.StopAsync();
-        if (_group is IItemCollection itemManagement)
+        if (_group is IOPCItemMgt itemManagement)
         {
             int[] handles;
             lock (_items)
                 handles = _items.Select(i => i.Handle).ToArray();
             if (handles.Length > 0)
-                itemManagement.FetchIds(handles.Length, handles, out _);
+                itemManagement.RemoveItems(handles.Length, handles, out _);
         }
-        _server?.SetEnabled(_groupHandle, true);
+        _server?.RemoveGroup(_groupHandle, true);
         foreach (var comObject in new[] { _group, _server })
             if (comObject is not null && Marshal.IsComObject(comObject))
                 Marshal.ReleaseComObject(comObject);
@@ -86,13 +86,13 @@ internal class PersistentGreaterAlert : MessageBridge
 
     public override Task SubscribeAsync(string channel)
     {
-        var definition = new ItemDetails { Name = string.Empty, Path = channel, Size = 1, Attributes = _items.Count + 1 };
-        ((IItemCollection)_group!).FetchDetails(1, [definition], out var records, out var errors);
+        var definition = new OPCITEMDEF { szAccessPath = string.Empty, szItemID = channel, bActive = 1, hClient = _items.Count + 1 };
+        ((IOPCItemMgt)_group!).AddItems(1, [definition], out var results, out var errors);
         if (errors[0] != 0)
             Log2.LogError($"[opcda] item {channel}: {ErrorText(errors[0])}");
         else
             lock (_items)
-                _items.Add((records[0].Id, channel));
+                _items.Add((results[0].hServer, channel));
         return Task.CompletedTask;
     }
 
@@ -106,13 +106,13 @@ internal class PersistentGreaterAlert : MessageBridge
             items = _items.ToArray();
         if (items.Length == 0)
             return Task.CompletedTask;
-        ((IItemEnumerator)_group!).Enumerate(ItemKind.Folder, items.Length, items.Select(i => i.Handle).ToArray(), out var states, out var errors);
+        ((IOPCSyncIO)_group!).Read(OPCDATASOURCE.OPC_DS_CACHE, items.Length, items.Select(i => i.Handle).ToArray(), out var states, out var errors);
         for (var i = 0; i < items.Length; i++)
         {
             if (errors[i] != 0)
                 Log2.LogError($"[opcda] item {items[i].Item}: {ErrorText(errors[i])}");
-            else if (QualityAccepted(states[i].Mode))
-                Publish(items[i].Item, Convert.ToString(states[i].Payload, CultureInfo.InvariantCulture) ?? string.Empty);
+            else if (QualityAccepted(states[i].wQuality))
+                Publish(items[i].Item, Convert.ToString(states[i].vDataValue, CultureInfo.InvariantCulture) ?? string.Empty);
         }
         return Task.CompletedTask;
     }
@@ -130,7 +130,7 @@ internal class PersistentGreaterAlert : MessageBridge
     {
         try
         {
-            _server!.GetName(error, 0, out var text);
+            _server!.GetErrorString(error, 0, out var text);
             return text;
         }
         catch (Exception)

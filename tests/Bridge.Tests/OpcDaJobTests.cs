@@ -6,50 +6,50 @@ namespace App.Tests;
 /// A managed OPC DA server object for the tests: it stands in the place of the COM server and
 /// implements the server, item management and synchronous read interfaces of OpcDaNative.cs.
 /// </summary>
-internal sealed class FakeOpcDaServer : IFileEnumerator, IItemCollection, IItemEnumerator
+internal sealed class FakeOpcDaServer : IOPCServer, IOPCItemMgt, IOPCSyncIO
 {
     public readonly System.Collections.Concurrent.ConcurrentDictionary<string, (short Quality, object Value)> Values = new();
     public readonly List<string> Calls = new();
     private readonly List<string> _handles = new();
 
-    public void Open(string name, bool active, int rate, int handle, nint bias, nint deadband, int locale,
+    public void AddGroup(string name, bool active, int rate, int handle, nint bias, nint deadband, int locale,
         out int serverHandle, out int revisedRate, ref Guid iid, out object result)
     {
-        Calls.Add($"Open {name} {active} {rate}");
+        Calls.Add($"AddGroup {name} {active} {rate}");
         (serverHandle, revisedRate, result) = (7, rate, this);
     }
 
-    public void GetName(int index, int flags, out string name) => name = index == -1073479679 ? "Unknown item ID" : "Failed";
+    public void GetErrorString(int error, int locale, out string text) => text = error == -1073479679 ? "Unknown item ID" : "Failed";
 
-    public void SetEnabled(int handle, bool enabled) => Calls.Add($"SetEnabled {handle} {enabled}");
+    public void RemoveGroup(int handle, bool force) => Calls.Add($"RemoveGroup {handle} {force}");
 
-    public void FetchDetails(int count, ItemDetails[] items, out RecordInfo[] records, out int[] errors)
+    public void AddItems(int count, OPCITEMDEF[] items, out OPCITEMRESULT[] results, out int[] errors)
     {
-        _handles.Add(items[0].Path);
-        (records, errors) = ([new RecordInfo { Id = _handles.Count }], [Values.ContainsKey(items[0].Path) ? 0 : -1073479679]);
+        _handles.Add(items[0].szItemID);
+        (results, errors) = ([new OPCITEMRESULT { hServer = _handles.Count }], [Values.ContainsKey(items[0].szItemID) ? 0 : -1073479679]);
     }
 
-    public void ValidateDetails(int count, ItemDetails[] items, bool blobUpdate, out RecordInfo[] records, out int[] errors)
+    public void ValidateItems(int count, OPCITEMDEF[] items, bool blobUpdate, out OPCITEMRESULT[] results, out int[] errors)
         => throw new NotSupportedException();
 
-    public void FetchIds(int count, int[] ids, out int[] errors)
+    public void RemoveItems(int count, int[] ids, out int[] errors)
     {
-        Calls.Add("FetchIds " + string.Join(",", ids));
+        Calls.Add("RemoveItems " + string.Join(",", ids));
         errors = [];
     }
 
-    public void Enumerate(ItemKind kind, int count, int[] ids, out ItemSummary[] items, out int[] errors)
+    public void Read(OPCDATASOURCE source, int count, int[] ids, out OPCITEMSTATE[] states, out int[] errors)
     {
         var values = ids.Select(id => Values[_handles[id - 1]]).ToArray();
-        items = values.Select(v => new ItemSummary { Mode = v.Quality, Payload = v.Value }).ToArray();
+        states = values.Select(v => new OPCITEMSTATE { wQuality = v.Quality, vDataValue = v.Value }).ToArray();
         errors = values.Select(v => v.Value is null ? 1 : 0).ToArray();
     }
 
-    public void Bind(string name, ref Guid iid, out object result) => throw new NotSupportedException();
+    public void GetGroupByName(string name, ref Guid iid, out object result) => throw new NotSupportedException();
 
-    public void GetCount(out nint count) => throw new NotSupportedException();
+    public void GetStatus(out nint status) => throw new NotSupportedException();
 
-    public void Resolve(int kind, ref Guid iid, out object result) => throw new NotSupportedException();
+    public void CreateGroupEnumerator(int scope, ref Guid iid, out object result) => throw new NotSupportedException();
 }
 
 public class OpcDaJobTests
@@ -82,7 +82,7 @@ public class OpcDaJobTests
         Assert.Equal(["good=1.5", "uncertain=u", "good=2.5"], target.Delivered.Select(m => m.Channel + "=" + m.Payload));
         Assert.Contains("[opcda] item missing: Unknown item ID", TestSupport.Logs());
         Assert.Contains("[opcda] item broken: Failed", TestSupport.Logs());
-        Assert.Equal(["Open Bridge True 50", "FetchIds 1,2,3,4", "SetEnabled 7 True"], server.Calls);
+        Assert.Equal(["AddGroup Bridge True 50", "RemoveItems 1,2,3,4", "RemoveGroup 7 True"], server.Calls);
     }
 
     [Fact]
