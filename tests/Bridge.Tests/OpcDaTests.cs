@@ -52,7 +52,7 @@ internal sealed class FakeOpcDaServer : IOPCServer, IOPCItemMgt, IOPCSyncIO
     public void CreateGroupEnumerator(int scope, ref Guid iid, out object result) => throw new NotSupportedException();
 }
 
-public class OpcDaJobTests
+public class OpcDaTests
 {
     private sealed class Source(FakeOpcDaServer server, IReadOnlyList<string> items)
         : PersistentGreaterAlert("Test.Server", "", "50", "good-or-uncertain", items)

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace App.Tests;
 
-public class MqttJobTests
+public class MqttTests
 {
     private static string Source(string prefix, string extra = "")
         => $"[read]\ntype = \"mqtt\"\nhost = \"127.0.0.1\"\nport = \"{TestSupport.MqttPort}\"\ntopic-prefix = \"{prefix}\"\ntopics = [\"sensors/#\"]\n{extra}\n";

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace App.Tests;
 
-public class EmailJobTests
+public class EmailTests
 {
     private static readonly string MailDir = Environment.GetEnvironmentVariable("BRIDGE_TEST_MAILDIR") ?? "/tmp/bridge-mail";
 

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace App.Tests;
 
-public class InfluxJobTests
+public class InfluxTests
 {
     private static async Task<string> InfluxAsync(string query)
     {

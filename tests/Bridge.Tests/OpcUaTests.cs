@@ -5,7 +5,7 @@ using Xunit;
 
 namespace App.Tests;
 
-public class OpcUaJobTests
+public class OpcUaTests
 {
     /// <summary>The stand-in server of stubs/OpcUaServer on a free loopback port; its output is kept.</summary>
     private sealed class Server : IDisposable

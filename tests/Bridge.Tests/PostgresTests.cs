@@ -3,7 +3,7 @@ using Xunit;
 
 namespace App.Tests;
 
-public class PostgresJobTests
+public class PostgresTests
 {
     private static string Server(string extra)
         => $"host = \"127.0.0.1\"\nport = \"{TestSupport.PgPort}\"\ndatabase = \"bridge_test\"\nusername = \"bridge\"\n{extra}\n";
