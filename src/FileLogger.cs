@@ -185,8 +185,8 @@ internal class FileLogger : MessageBridge
         var path = isDaily ? filePath.Replace(DatePlaceholder, currentDate.ToString("yyyy-MM-dd")) : filePath;
         Log2.LogInformation("CSV logger opening: " + path);
         // a header is written only when the file is new/empty AND WriteHeader=true
-        var writeHeader = !File.Exists(path) || new FileInfo(path).Length == 0;
-        headerPending = writeHeader && writeHeaderEnabled;
+        var isNewFile = !File.Exists(path) || new FileInfo(path).Length == 0;
+        headerPending = isNewFile && writeHeaderEnabled;
         writer = new StreamWriter(path, append: true);
         Log2.LogInformation("CSV logger ready: " + path);
     }

@@ -446,10 +446,10 @@ internal class OpcUaClientBridge : MessageBridge
         var response = await session!.ReadAsync(null, 0, TimestampsToReturn.Neither,
             new ReadValueIdCollection { new ReadValueId { NodeId = nodeId, AttributeId = Attributes.DataType } },
             cancel);
-        var dt = response.Results[0];
+        var dataType = response.Results[0];
         // A failed read or a non-NodeId data type throws. Nothing is cached in that case, so the
         // next delivery retries the read.
-        if (StatusCode.IsBad(dt.StatusCode) || dt.Value is not NodeId dataTypeId)
+        if (StatusCode.IsBad(dataType.StatusCode) || dataType.Value is not NodeId dataTypeId)
             throw new InvalidOperationException(StringTable.GetText415() + key + StringTable.GetText3());
         var resolved = TypeInfo.GetBuiltInType(dataTypeId);
         builtInTypeCache[key] = resolved;
