@@ -2,7 +2,7 @@ namespace App;
 
 /// <summary>
 /// Default filter: accepts every incoming message. Used when no
-/// <c>[process] input-path</c> is set.
+/// <c>[read] input-path</c> is set.
 /// </summary>
 internal sealed class AcceptAllFilter : IMessageHandler
 {

@@ -18,7 +18,7 @@ internal sealed class ScriptFilter : IMessageHandler
     private readonly Dictionary<string, BridgeMessage> _lastValues = new(StringComparer.Ordinal);
 
     /// <summary>
-    /// Loads the JS file named by <c>[process] input-path</c> and requires it to
+    /// Loads the JS file named by <c>[read] input-path</c> and requires it to
     /// define a global <c>transform</c> function.
     /// </summary>
     public ScriptFilter(string inputPath)

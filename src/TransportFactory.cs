@@ -1,9 +1,9 @@
 namespace App;
 
 /// <summary>
-/// Creates the configured <see cref="IMessageHandler"/> from process config:
+/// Creates the configured <see cref="IMessageHandler"/> from the config:
 /// the transformer.js-backed <see cref="ScriptFilter"/> when
-/// <c>[process] input-path</c> is set, otherwise <see cref="AcceptAllFilter"/>.
+/// <c>[read] input-path</c> is set, otherwise <see cref="AcceptAllFilter"/>.
 /// </summary>
 internal static class TransportFactory
 {
@@ -12,7 +12,7 @@ internal static class TransportFactory
     /// </summary>
     public static IMessageHandler Create(TomlConfig config)
     {
-        // [process] input-path = path to transformer.js. Unset → accept every message.
+        // [read] input-path = path to transformer.js. Unset → accept every message.
         var inputPath = config.GetPrimarySetting("input-path");
         // A blank or whitespace-only path counts as unset.
         if (string.IsNullOrWhiteSpace(inputPath))
